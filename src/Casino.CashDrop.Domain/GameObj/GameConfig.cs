@@ -1,0 +1,10 @@
+namespace Casino.CashDrop.Domain.Objects
+{
+    using System;
+
+    [Serializable]
+    public class GameConfig
+    {
+        public decimal[] StakeOptions { get; set; }
+    }
+}
