@@ -189,6 +189,7 @@ namespace Casino.CashDrop.Domain.Services
             }
 
             GameState serverGameState = null;
+            GameState clientGameState = request.GameState;
 
             if (request.GameState != null)
             {
@@ -233,7 +234,7 @@ namespace Casino.CashDrop.Domain.Services
                     serverGameState.PlayState.UltimateDropGame.SlotAwards = request.GameState.PlayState.UltimateDropGame.SlotAwards;
                     serverGameState.PlayState.StartCode = request.GameState.PlayState.StartCode;
 
-                    DoPlay(ref serverGameState, ref request);
+                    DoPlay(ref serverGameState, ref clientGameState);
                 } else {
 
                     // Is a new play
@@ -254,7 +255,7 @@ namespace Casino.CashDrop.Domain.Services
                         serverGameState.PlayState = new PlayState();
                         serverGameState.PlayState.StartCode = request.GameState.PlayState.StartCode;
                         serverGameState.PlayState.PlayId = p.PlayId;
-                        DoPlay(ref serverGameState, ref request);
+                        DoPlay(ref serverGameState, ref clientGameState);
                     }
                     else
                     {
