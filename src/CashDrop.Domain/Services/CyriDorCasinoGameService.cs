@@ -3,11 +3,12 @@ namespace Casino.CashDrop.Domain.Services
     using Casino.CashDrop.Domain.Objects;
     using Casino.Domain.Entities;
     using Casino.Domain.Helpers;
+    using Casino.Domain.Objects;
     using Casino.Domain.Repositories;
     using System;
     using System.Collections.Generic;
 
-    public class CyriDorCasinoGameService
+    public class CyriDorCasinoGameService : ICasinoGameService
     {
         private ICustomerRepository _customerRepository;
         private IPlayRepository _playRepository;

@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using Casino.CashDrop.Domain.Objects;
 using Casino.Domain.Entities;
 using Casino.Domain.Helpers;
+using Casino.Domain.Objects;
 using Casino.Domain.Repositories;
 
 namespace Casino.CashDrop.Domain.Services
 {
-    public class GameService
+    public class GameService : ICasinoGameService
     {
         private ICustomerRepository _customerRepository;
         private IPlayRepository _playRepository;
