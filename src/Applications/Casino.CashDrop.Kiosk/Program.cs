@@ -56,7 +56,10 @@ namespace Casino.CashDrop.Kiosk
             return 0;
         }
 
-        private static ICasinoGameService CreateService(string name, CasinoAccountStore store)
+        /// <summary>
+        /// Creates the named game service over the store; null for a name it doesn't know.
+        /// </summary>
+        public static ICasinoGameService CreateService(string name, CasinoAccountStore store)
         {
             switch (name)
             {
