@@ -1,6 +1,7 @@
 namespace Casino.CashDrop.Tests
 {
     using System;
+    using System.Reflection;
     using Casino.CashDrop.Domain.Objects;
     using Casino.CashDrop.Kiosk;
     using Casino.Domain.Entities;
@@ -73,21 +74,22 @@ namespace Casino.CashDrop.Tests
         }
 
         /// <summary>
-        /// Starts a play; a start code of 1 to 10 lands the ball on slot startCode - 1.
+        /// Starts a play, the service's draw steered at the slot.
         /// </summary>
-        public GameMessage BallDrop(decimal stake, int startCode, int custNo = Player, GameLevel ballDropGame = null)
+        public GameMessage BallDrop(decimal stake, int slot, int custNo = Player, GameLevel ballDropGame = null, GameLevel prizeDropGame = null, int startCode = 0)
         {
-            PlayState playState = new PlayState() { Action = "BallDrop", Stake = stake, StartCode = startCode, BallDropGame = ballDropGame };
+            PlayState playState = new PlayState() { Action = "BallDrop", Stake = stake, StartCode = startCode, BallDropGame = ballDropGame, PrizeDropGame = prizeDropGame };
+            Steer(slot);
             return Play(new GameState() { PlayState = playState }, custNo);
         }
 
         /// <summary>
-        /// Sends back the game state of the last answer with a bonus drop.
+        /// Sends back the game state of the last answer with a bonus drop, the service's draw steered at the slot.
         /// </summary>
-        public GameMessage Drop(GameState state, string action, int startCode)
+        public GameMessage Drop(GameState state, string action, int slot)
         {
             state.PlayState.Action = action;
-            state.PlayState.StartCode = startCode;
+            Steer(slot);
             return Play(state, Player);
         }
 
@@ -99,6 +101,32 @@ namespace Casino.CashDrop.Tests
         public static string Refusal(Action request)
         {
             return Assert.ThrowsAny<Exception>(request).Message;
+        }
+
+        /// <summary>
+        /// Gives the service a random source that draws the slot first, then the slots after it in turn.
+        /// </summary>
+        public void Steer(int slot)
+        {
+            Service.GetType().GetField("_rnd", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Service, new SteeredRandom(slot));
+        }
+
+        /// <summary>
+        /// Draws the slots in turn from a given one, and a roll of 99 out of 100: no forced loss or win unless the rules force it.
+        /// </summary>
+        private class SteeredRandom : Random
+        {
+            private int _next;
+
+            public SteeredRandom(int slot)
+            {
+                _next = slot;
+            }
+
+            public override int Next(int minValue, int maxValue)
+            {
+                return maxValue == 100 ? 99 : minValue + (_next++ % (maxValue - minValue));
+            }
         }
     }
 }

@@ -49,7 +49,8 @@ namespace Casino.CashDrop.Tests
         {
             GameClient client = new GameClient(serviceName);
 
-            GameMessage answer = client.BallDrop(1.00m, 1);
+            // the start code of the client (slot 9) does not pick the slot: the service's draw (slot 0) does
+            GameMessage answer = client.BallDrop(1.00m, 0, startCode: 10);
 
             PlayState playState = answer.GameState.PlayState;
             Assert.Equal(1, playState.PlayId);
@@ -62,24 +63,33 @@ namespace Casino.CashDrop.Tests
 
         [Theory]
         [MemberData(nameof(GameClient.AllServices), MemberType = typeof(GameClient))]
-        public void PrizeDropsPayTheMultiplierUntilThePlayIsOver(string serviceName)
+        public void PrizeDropsPayTheMultiplierOnceThenMissUntilThePlayIsOver(string serviceName)
         {
             GameClient client = new GameClient(serviceName);
-            GameMessage answer = client.BallDrop(2.00m, 1);
+            GameMessage answer = client.BallDrop(2.00m, 0);
             int balls = answer.GameState.PlayState.PrizeDropGame.Balls;
 
-            for (int drop = 1; drop <= balls; drop++)
+            // the client sends back its own multiplier: the service pays its own
+            answer.GameState.PlayState.PrizeDropGame.SlotAwards[0].Multiplier = 50m;
+            answer = client.Drop(answer.GameState, "PrizeDrop", 1);
+            Assert.Equal(1, answer.GameState.PlayState.PrizeDropGame.SlotId);
+            Assert.Equal(10m, answer.GameState.PlayState.Won);
+            Assert.Equal(108m, answer.Customer.Balance);
+            Assert.Equal(10m, answer.Customer.TotalWon);
+
+            // after a win, the draw steered at the award lands on the next slot without one
+            for (int drop = 2; drop <= balls; drop++)
             {
-                answer = client.Drop(answer.GameState, "PrizeDrop", 2);
-                Assert.Equal(10m, answer.GameState.PlayState.Won);
-                Assert.Equal(98m + 10m * drop, answer.Customer.Balance);
-                Assert.Equal(10m * drop, answer.Customer.TotalWon);
+                answer = client.Drop(answer.GameState, "PrizeDrop", 1);
+                Assert.Equal(2, answer.GameState.PlayState.PrizeDropGame.SlotId);
+                Assert.Equal(0m, answer.GameState.PlayState.Won);
+                Assert.Equal(108m, answer.Customer.Balance);
             }
 
             Assert.Equal(2m, answer.Customer.TotalSpent);
-            Assert.Equal(98m + 10m * balls, client.Store.GetCustomer(GameClient.Player).Balance);
+            Assert.Equal(108m, client.Store.GetCustomer(GameClient.Player).Balance);
             Assert.True(client.Store.GetLastPlay(GameClient.Player, GameClient.AppPid).IsComplete);
-            Assert.Equal("Play 1 is already over", GameClient.Refusal(() => client.Drop(answer.GameState, "PrizeDrop", 2)));
+            Assert.Equal("Play 1 is already over", GameClient.Refusal(() => client.Drop(answer.GameState, "PrizeDrop", 1)));
         }
 
         [Theory]

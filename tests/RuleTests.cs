@@ -30,16 +30,18 @@ namespace Casino.CashDrop.Tests
 
             Assert.Equal("Unknown customer", GameClient.Refusal(() => client.Ini(4242)));
             Assert.Equal("Unknown action", GameClient.Refusal(() => client.Send("spin", new GameMessage() { Customer = new Customer() { CustNo = GameClient.Player } })));
-            Assert.Equal("Illegal stake value", GameClient.Refusal(() => client.BallDrop(0m, 1)));
-            Assert.Equal("Not enough funds", GameClient.Refusal(() => client.BallDrop(1.00m, 1, GameClient.PoorPlayer)));
+            Assert.Equal("Illegal stake value", GameClient.Refusal(() => client.BallDrop(0m, 0)));
+            Assert.Equal("Not enough funds", GameClient.Refusal(() => client.BallDrop(1.00m, 0, GameClient.PoorPlayer)));
             Assert.Equal(0.50m, client.Store.GetCustomer(GameClient.PoorPlayer).Balance);
             GameState newPrizeDrop = new GameState() { PlayState = new PlayState() { Action = "PrizeDrop", Stake = 1.00m } };
             Assert.Equal("Invalid Action: PrizeDrop", GameClient.Refusal(() => client.Play(newPrizeDrop, GameClient.Player)));
+            Assert.Null(client.Store.GetLastPlay(GameClient.PoorPlayer, GameClient.AppPid));
+            Assert.Null(client.Store.GetLastPlay(GameClient.Player, GameClient.AppPid));
 
-            GameState state = client.BallDrop(1.00m, 1).GameState;
-            Assert.Equal("No super balls remaining", GameClient.Refusal(() => client.Drop(state, "SuperDrop", 2)));
+            GameState state = client.BallDrop(1.00m, 0).GameState;
+            Assert.Equal("No super balls remaining", GameClient.Refusal(() => client.Drop(state, "SuperDrop", 1)));
             state.PlayState.PlayId = 99;
-            Assert.Equal("Play 99 is not the last play", GameClient.Refusal(() => client.Drop(state, "PrizeDrop", 2)));
+            Assert.Equal("Play 99 is not the last play", GameClient.Refusal(() => client.Drop(state, "PrizeDrop", 1)));
             Assert.Equal(99m, client.Store.GetCustomer(GameClient.Player).Balance);
         }
 
@@ -49,14 +51,24 @@ namespace Casino.CashDrop.Tests
         {
             GameClient client = new GameClient(serviceName);
 
-            GameMessage moved = client.BallDrop(1.00m, 3, GameClient.Player, Layout(2, 1, 0m));
+            GameMessage moved = client.BallDrop(1.00m, 2, GameClient.Player, Layout(2, 1, 0m));
             Assert.Equal(2, moved.GameState.PlayState.BallDropGame.SlotId);
             Assert.InRange(moved.GameState.PlayState.PrizeDropGame.Balls, 1, 3);
 
-            GameMessage other = client.BallDrop(1.00m, 3, GameClient.Player, Layout(2, 0, 50m));
+            GameMessage other = client.BallDrop(1.00m, 2, GameClient.Player, Layout(2, 0, 50m));
             Assert.Equal(0m, other.GameState.PlayState.Won);
             Assert.Equal(0, other.GameState.PlayState.PrizeDropGame.Balls);
             Assert.Equal(new[] { 0, 4, 9 }, other.GameState.PlayState.BallDropGame.SlotAwards.Select(a => a.SlotId));
+
+            GameMessage movedPrizes = client.BallDrop(1.00m, 0, GameClient.Player, null, PrizeLayout(3, 15m, 6, 5m));
+            Assert.Equal(new[] { "3:15", "6:5" }, movedPrizes.GameState.PlayState.PrizeDropGame.SlotAwards.Select(a => a.SlotId + ":" + a.Multiplier.ToString("0")));
+
+            // the same sum of multipliers, or the default awards off the level or on one slot
+            foreach (GameLevel changed in new[] { PrizeLayout(1, 19m, 8, 1m), PrizeLayout(1, 5m, 10, 15m), PrizeLayout(8, 5m, 8, 15m) })
+            {
+                GameMessage answer = client.BallDrop(1.00m, 0, GameClient.Player, null, changed);
+                Assert.Equal(new[] { "1:5", "8:15" }, answer.GameState.PlayState.PrizeDropGame.SlotAwards.Select(a => a.SlotId + ":" + a.Multiplier.ToString("0")));
+            }
         }
 
         [Theory]
@@ -69,7 +81,7 @@ namespace Casino.CashDrop.Tests
                 : serviceName == "KioskCatB4CasinoGameService" ? new KioskCatB4CasinoGameService(store, configuration)
                 : (ICasinoGameService)new KioskCyriDorCasinoGameService(store, configuration);
 
-            CompState compState = new GameClient(service, store).BallDrop(1.00m, 2).GameState.CompState;
+            CompState compState = new GameClient(service, store).BallDrop(1.00m, 1).GameState.CompState;
 
             Assert.Equal(1.00m, compState.Vtp);
             Assert.Equal(-0.70m, compState.BaseComp);
@@ -81,7 +93,7 @@ namespace Casino.CashDrop.Tests
         public void IniResumesTheLastPlay(string serviceName)
         {
             GameClient client = new GameClient(serviceName);
-            PlayState played = client.BallDrop(1.00m, 1).GameState.PlayState;
+            PlayState played = client.BallDrop(1.00m, 0).GameState.PlayState;
 
             GameMessage answer = client.Ini();
 
@@ -97,7 +109,7 @@ namespace Casino.CashDrop.Tests
             PactRecorder store = new PactRecorder();
             GameClient client = new GameClient(serviceName, store);
 
-            client.Drop(client.BallDrop(1.00m, 1).GameState, "PrizeDrop", 2);
+            client.Drop(client.BallDrop(1.00m, 0).GameState, "PrizeDrop", 1);
 
             Assert.Equal(new[] { 1.00m, 0m }, store.Pacts.Select(p => p.Vtp));
             Assert.Equal(new[] { 0m, 5.00m }, store.Pacts.Select(p => p.Vtw));
@@ -112,6 +124,16 @@ namespace Casino.CashDrop.Tests
                 new SlotAward() { SlotId = prizeDropSlot, Type = prizeDropType, Multiplier = multiplier },
                 new SlotAward() { SlotId = 4, Type = 3 },
                 new SlotAward() { SlotId = 9, Type = 2 }
+            };
+            return new GameLevel() { NumSlots = 10, SlotAwards = awards };
+        }
+
+        private static GameLevel PrizeLayout(int slot, decimal multiplier, int otherSlot, decimal otherMultiplier)
+        {
+            List<SlotAward> awards = new List<SlotAward>()
+            {
+                new SlotAward() { SlotId = slot, Type = 0, Multiplier = multiplier },
+                new SlotAward() { SlotId = otherSlot, Type = 0, Multiplier = otherMultiplier }
             };
             return new GameLevel() { NumSlots = 10, SlotAwards = awards };
         }

@@ -258,11 +258,7 @@ namespace Casino.CashDrop.Domain.Services
                         throw new ApplicationException(string.Format("Play {0} is already over", client.PlayState.PlayId));
                     }
 
-                    serverGameState.PlayState.BallDropGame.SlotAwards = client.PlayState.BallDropGame.SlotAwards;
-                    serverGameState.PlayState.PrizeDropGame.SlotAwards = client.PlayState.PrizeDropGame.SlotAwards;
-                    serverGameState.PlayState.SuperDropGame.SlotAwards = client.PlayState.SuperDropGame.SlotAwards;
-                    serverGameState.PlayState.MegaDropGame.SlotAwards = client.PlayState.MegaDropGame.SlotAwards;
-                    serverGameState.PlayState.UltimateDropGame.SlotAwards = client.PlayState.UltimateDropGame.SlotAwards;
+                    UpdateLevelModels(client.PlayState, serverGameState.PlayState);
                     serverGameState.PlayState.StartCode = client.PlayState.StartCode;
                     this.DoPlay(ref serverGameState, ref client);
                 }
@@ -274,8 +270,6 @@ namespace Casino.CashDrop.Domain.Services
                     lastPlay.WhenStartedUtc = DateTime.UtcNow;
                     lastPlay.IsComplete = false;
                     lastPlay.State = "Start";
-                    _playRepository.InsertPlay(lastPlay);
-                    _playRepository.SaveChanges();
 
                     if (client.PlayState.Action == "BallDrop")
                     {
@@ -288,7 +282,6 @@ namespace Casino.CashDrop.Domain.Services
                         serverGameState.PlayState = new PlayState();
 
                         serverGameState.PlayState.StartCode = client.PlayState.StartCode;
-                        serverGameState.PlayState.PlayId = lastPlay.PlayId;
                         DoPlay(ref serverGameState, ref client);
                     }
                     else
@@ -302,6 +295,13 @@ namespace Casino.CashDrop.Domain.Services
                 if (_customer.Balance < serverGameState.PlayState.Staked)
                 {
                     throw new ApplicationException("Not enough funds");
+                }
+
+                if (client.PlayState.PlayId == 0)
+                {
+                    _playRepository.InsertPlay(lastPlay);
+                    _playRepository.SaveChanges();
+                    serverGameState.PlayState.PlayId = lastPlay.PlayId;
                 }
 
                 serverGameState.PlayState.TotalStaked += serverGameState.PlayState.Staked;
@@ -365,9 +365,6 @@ namespace Casino.CashDrop.Domain.Services
         private int GetSlot2(GameState serverGameState, GameLevel gameLevel)
         {
             int slotId = -1;
-            int startCode = serverGameState.PlayState.StartCode;
-            if (startCode > 0 && startCode <= gameLevel.NumSlots)
-                return startCode - 1; 
 
             if(gameLevel == serverGameState.PlayState.MegaDropGame && serverGameState.PlayState.UltimateDropGame.Balls > 0)
             {
@@ -642,6 +639,18 @@ namespace Casino.CashDrop.Domain.Services
             if (summm7 != summmd7)
                 return false;
 
+            // the default awards, each on a slot of its own: moved, but not changed
+            if (levelModel.SlotAwards.Count != defaultAwards.Count)
+                return false;
+            foreach (SlotAward slotAward in levelModel.SlotAwards)
+            {
+                if (slotAward.SlotId < 0 || slotAward.SlotId >= levelModel.NumSlots || FindSlotAward(levelModel.SlotAwards, slotAward.SlotId) != slotAward)
+                    return false;
+                if (levelModel.SlotAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count !=
+                    defaultAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count)
+                    return false;
+            }
+
             return true;
         }
 
@@ -667,7 +676,7 @@ namespace Casino.CashDrop.Domain.Services
 
             if(outModel.BallDropGame == null)
             {
-                outModel.BallDropGame.SlotAwards = DefaultBallDropLevelModel.SlotAwards;
+                outModel.BallDropGame = CloneGameLevel(DefaultBallDropLevelModel);
             }
 
             if (inModel.PrizeDropGame != null && ValidateLevelModel(inModel.PrizeDropGame, DefaultPrizeDropLevelModel.SlotAwards))
@@ -676,7 +685,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.PrizeDropGame == null)
             {
-                outModel.PrizeDropGame.SlotAwards = DefaultPrizeDropLevelModel.SlotAwards;
+                outModel.PrizeDropGame = CloneGameLevel(DefaultPrizeDropLevelModel);
             }
 
 
@@ -686,7 +695,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.SuperDropGame == null)
             {
-                outModel.SuperDropGame.SlotAwards = DefaultSuperDropLevelModel.SlotAwards;
+                outModel.SuperDropGame = CloneGameLevel(DefaultSuperDropLevelModel);
             }
 
             if (inModel.MegaDropGame != null && ValidateLevelModel(inModel.MegaDropGame, DefaultMegaDropLevelModel.SlotAwards))
@@ -695,7 +704,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.MegaDropGame == null)
             {
-                outModel.MegaDropGame.SlotAwards = DefaultMegaDropLevelModel.SlotAwards;
+                outModel.MegaDropGame = CloneGameLevel(DefaultMegaDropLevelModel);
             }
 
             if (inModel.UltimateDropGame != null && ValidateLevelModel(inModel.UltimateDropGame, DefaultUltimateDropLevelModel.SlotAwards))
@@ -704,7 +713,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.UltimateDropGame == null)
             {
-                outModel.UltimateDropGame.SlotAwards = DefaultUltimateDropLevelModel.SlotAwards;
+                outModel.UltimateDropGame = CloneGameLevel(DefaultUltimateDropLevelModel);
             }
         }
 
@@ -1164,9 +1173,9 @@ namespace Casino.CashDrop.Domain.Services
                 }
                 else if (slotAward.Type == 6) //normal pay and repeat
                 {
-                    serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
-                    serverGameState.PlayState.MegaDropGame.Balls += 1;
-                    serverGameState.PlayState.MegaDropGame.Pop = serverGameState.PlayState.Stake;
+                    serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
+                    serverGameState.PlayState.UltimateDropGame.Balls += 1;
+                    serverGameState.PlayState.UltimateDropGame.Pop = serverGameState.PlayState.Stake;
                 }
                 else
                 {

@@ -236,11 +236,7 @@ namespace Casino.CashDrop.Domain.Services
                     }
 
                     //Update Level Settings
-                    serverGameState.PlayState.BallDropGame.SlotAwards = clientGameState.PlayState.BallDropGame.SlotAwards;
-                    serverGameState.PlayState.PrizeDropGame.SlotAwards = clientGameState.PlayState.PrizeDropGame.SlotAwards;
-                    serverGameState.PlayState.SuperDropGame.SlotAwards = clientGameState.PlayState.SuperDropGame.SlotAwards;
-                    serverGameState.PlayState.MegaDropGame.SlotAwards = clientGameState.PlayState.MegaDropGame.SlotAwards;
-                    serverGameState.PlayState.UltimateDropGame.SlotAwards = clientGameState.PlayState.UltimateDropGame.SlotAwards;
+                    UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
                     serverGameState.PlayState.StartCode = clientGameState.PlayState.StartCode;
 
                     DoPlay(ref serverGameState, ref clientGameState);
@@ -253,7 +249,6 @@ namespace Casino.CashDrop.Domain.Services
                     play.WhenStartedUtc = DateTime.UtcNow;
                     play.IsComplete = false;
                     play.State = "Start";
-                    _casinoGameDal.NewPlay(_customer, play);
 
                     //DoAction
                     if (clientGameState.PlayState.Action == "BallDrop")
@@ -266,7 +261,6 @@ namespace Casino.CashDrop.Domain.Services
 
                         serverGameState.PlayState = new PlayState();
                         serverGameState.PlayState.StartCode = clientGameState.PlayState.StartCode;
-                        serverGameState.PlayState.PlayId = play.PlayId;
                         DoPlay(ref serverGameState, ref clientGameState);
                     }
                     else
@@ -278,6 +272,12 @@ namespace Casino.CashDrop.Domain.Services
                 if (_customer.Balance < serverGameState.PlayState.Staked)
                 {
                     throw new ApplicationException("Not enough funds");
+                }
+
+                if (clientGameState.PlayState.PlayId == 0)
+                {
+                    _casinoGameDal.NewPlay(_customer, play);
+                    serverGameState.PlayState.PlayId = play.PlayId;
                 }
 
                 serverGameState.PlayState.TotalStaked += serverGameState.PlayState.Staked;
@@ -336,12 +336,6 @@ namespace Casino.CashDrop.Domain.Services
         {
             int slotId = -1;
             SlotAward slotAward;
-
-            if ((serverGameState.PlayState.StartCode > 0) &&
-                (serverGameState.PlayState.StartCode <= gameLevel.NumSlots))
-            {
-                return serverGameState.PlayState.StartCode - 1;
-            }
 
             if(gameLevel == serverGameState.PlayState.MegaDropGame)
             {
@@ -606,6 +600,24 @@ namespace Casino.CashDrop.Domain.Services
             {
                 return false;
             }
+
+            //The default awards, each on a slot of its own: moved, but not changed
+            if (levelModel.SlotAwards.Count != defaultAwards.Count)
+            {
+                return false;
+            }
+            foreach (SlotAward slotAward in levelModel.SlotAwards)
+            {
+                if ((slotAward.SlotId < 0) || (slotAward.SlotId >= levelModel.NumSlots) || (FindSlotAward(levelModel.SlotAwards, slotAward.SlotId) != slotAward))
+                {
+                    return false;
+                }
+                if (levelModel.SlotAwards.FindAll(a => (a.Type == slotAward.Type) && (a.Multiplier == slotAward.Multiplier)).Count !=
+                    defaultAwards.FindAll(a => (a.Type == slotAward.Type) && (a.Multiplier == slotAward.Multiplier)).Count)
+                {
+                    return false;
+                }
+            }
             return true;
         }
 
@@ -629,7 +641,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.BallDropGame == null)
             {
-                outModel.BallDropGame.SlotAwards = DefaultBallDropLevelModel.SlotAwards;
+                outModel.BallDropGame = CloneGameLevel(DefaultBallDropLevelModel);
             }
 
             if ((inModel.PrizeDropGame != null) && (ValidateLevelModel(inModel.PrizeDropGame, DefaultPrizeDropLevelModel.SlotAwards)))
@@ -638,7 +650,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.PrizeDropGame == null)
             {
-                outModel.PrizeDropGame.SlotAwards = DefaultPrizeDropLevelModel.SlotAwards;
+                outModel.PrizeDropGame = CloneGameLevel(DefaultPrizeDropLevelModel);
             }
 
             if ((inModel.SuperDropGame != null) && (ValidateLevelModel(inModel.SuperDropGame, DefaultSuperDropLevelModel.SlotAwards)))
@@ -647,7 +659,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.SuperDropGame == null)
             {
-                outModel.SuperDropGame.SlotAwards = DefaultSuperDropLevelModel.SlotAwards;
+                outModel.SuperDropGame = CloneGameLevel(DefaultSuperDropLevelModel);
             }
 
             if ((inModel.MegaDropGame != null) && (ValidateLevelModel(inModel.MegaDropGame, DefaultMegaDropLevelModel.SlotAwards)))
@@ -656,7 +668,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.MegaDropGame == null)
             {
-                outModel.MegaDropGame.SlotAwards = DefaultMegaDropLevelModel.SlotAwards;
+                outModel.MegaDropGame = CloneGameLevel(DefaultMegaDropLevelModel);
             }
 
             if ((inModel.UltimateDropGame != null) && (ValidateLevelModel(inModel.UltimateDropGame, DefaultUltimateDropLevelModel.SlotAwards)))
@@ -665,7 +677,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.UltimateDropGame == null)
             {
-                outModel.UltimateDropGame.SlotAwards = DefaultUltimateDropLevelModel.SlotAwards;
+                outModel.UltimateDropGame = CloneGameLevel(DefaultUltimateDropLevelModel);
             }
         }
 
@@ -1137,9 +1149,9 @@ namespace Casino.CashDrop.Domain.Services
                 }
                 else if (slotAward.Type == (int)eSlotType.PopDrop)
                 {
-                    serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
-                    serverGameState.PlayState.MegaDropGame.Balls += 1;
-                    serverGameState.PlayState.MegaDropGame.Pop = serverGameState.PlayState.Stake;
+                    serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
+                    serverGameState.PlayState.UltimateDropGame.Balls += 1;
+                    serverGameState.PlayState.UltimateDropGame.Pop = serverGameState.PlayState.Stake;
                 }
             }
 

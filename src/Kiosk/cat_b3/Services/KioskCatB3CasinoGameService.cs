@@ -227,11 +227,7 @@ namespace Casino.CashDrop.Domain.Services
                         throw new ApplicationException(string.Format("Play {0} is already over", request.GameState.PlayState.PlayId));
                     }
 
-                    serverGameState.PlayState.BallDropGame.SlotAwards = request.GameState.PlayState.BallDropGame.SlotAwards;
-                    serverGameState.PlayState.PrizeDropGame.SlotAwards = request.GameState.PlayState.PrizeDropGame.SlotAwards;
-                    serverGameState.PlayState.SuperDropGame.SlotAwards = request.GameState.PlayState.SuperDropGame.SlotAwards;
-                    serverGameState.PlayState.MegaDropGame.SlotAwards = request.GameState.PlayState.MegaDropGame.SlotAwards;
-                    serverGameState.PlayState.UltimateDropGame.SlotAwards = request.GameState.PlayState.UltimateDropGame.SlotAwards;
+                    UpdateLevelModels(request.GameState.PlayState, serverGameState.PlayState);
                     serverGameState.PlayState.StartCode = request.GameState.PlayState.StartCode;
 
                     DoPlay(ref serverGameState, ref clientGameState);
@@ -244,7 +240,6 @@ namespace Casino.CashDrop.Domain.Services
                     p.WhenStartedUtc = DateTime.UtcNow;
                     p.IsComplete = false;
                     p.State = "Start";
-                    _casinoGameDal.NewPlay(_customer, p);
                     if (request.GameState.PlayState.Action == "BallDrop")
                     {
                         if (serverGameState == null)
@@ -254,7 +249,6 @@ namespace Casino.CashDrop.Domain.Services
                         }
                         serverGameState.PlayState = new PlayState();
                         serverGameState.PlayState.StartCode = request.GameState.PlayState.StartCode;
-                        serverGameState.PlayState.PlayId = p.PlayId;
                         DoPlay(ref serverGameState, ref clientGameState);
                     }
                     else
@@ -268,6 +262,12 @@ namespace Casino.CashDrop.Domain.Services
                 if (_customer.Balance < serverGameState.PlayState.Staked)
                 {
                     throw new ApplicationException("Not enough funds");
+                }
+
+                if (request.GameState.PlayState.PlayId == 0)
+                {
+                    _casinoGameDal.NewPlay(_customer, p);
+                    serverGameState.PlayState.PlayId = p.PlayId;
                 }
 
                 serverGameState.PlayState.TotalStaked += serverGameState.PlayState.Staked;
@@ -327,14 +327,6 @@ namespace Casino.CashDrop.Domain.Services
         private int GetSlot2(GameState serverGameState, GameLevel gameLevel)
         {
             int slot = -1;
-
-
-            int startCode = serverGameState.PlayState.StartCode;
-
-            if (startCode > 0 && startCode <= gameLevel.NumSlots)
-            {
-                return startCode - 1;
-            }
 
             if (gameLevel == serverGameState.PlayState.MegaDropGame
                 && serverGameState.PlayState.UltimateDropGame.Balls > 0)
@@ -656,6 +648,24 @@ namespace Casino.CashDrop.Domain.Services
             {
                 return false;
             }
+
+            // The default awards, each on a slot of its own: moved, but not changed
+            if (levelModel.SlotAwards.Count != defaultAwards.Count)
+            {
+                return false;
+            }
+            foreach (SlotAward slotAward in levelModel.SlotAwards)
+            {
+                if (slotAward.SlotId < 0 || slotAward.SlotId >= levelModel.NumSlots || FindSlotAward(levelModel.SlotAwards, slotAward.SlotId) != slotAward)
+                {
+                    return false;
+                }
+                if (levelModel.SlotAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count !=
+                    defaultAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count)
+                {
+                    return false;
+                }
+            }
             return true;
         }
 
@@ -680,7 +690,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.BallDropGame == null)
             {
-                outModel.BallDropGame.SlotAwards = DefaultBallDropLevelModel.SlotAwards;
+                outModel.BallDropGame = CloneGameLevel(DefaultBallDropLevelModel);
             }
 
             if (inModel.PrizeDropGame != null && ValidateLevelModel(inModel.PrizeDropGame, DefaultPrizeDropLevelModel.SlotAwards))
@@ -689,7 +699,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.PrizeDropGame == null)
             {
-                outModel.PrizeDropGame.SlotAwards = DefaultPrizeDropLevelModel.SlotAwards;
+                outModel.PrizeDropGame = CloneGameLevel(DefaultPrizeDropLevelModel);
             }
 
             if (inModel.SuperDropGame != null && ValidateLevelModel(inModel.SuperDropGame, DefaultSuperDropLevelModel.SlotAwards))
@@ -698,7 +708,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.SuperDropGame == null)
             {
-                outModel.SuperDropGame.SlotAwards = DefaultSuperDropLevelModel.SlotAwards;
+                outModel.SuperDropGame = CloneGameLevel(DefaultSuperDropLevelModel);
             }
 
             if (inModel.MegaDropGame != null && ValidateLevelModel(inModel.MegaDropGame, DefaultMegaDropLevelModel.SlotAwards))
@@ -707,7 +717,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.MegaDropGame == null)
             {
-                outModel.MegaDropGame.SlotAwards = DefaultMegaDropLevelModel.SlotAwards;
+                outModel.MegaDropGame = CloneGameLevel(DefaultMegaDropLevelModel);
             }
 
             if (inModel.UltimateDropGame != null && ValidateLevelModel(inModel.UltimateDropGame, DefaultUltimateDropLevelModel.SlotAwards))
@@ -716,7 +726,7 @@ namespace Casino.CashDrop.Domain.Services
             }
             if (outModel.UltimateDropGame == null)
             {
-                outModel.UltimateDropGame.SlotAwards = DefaultUltimateDropLevelModel.SlotAwards;
+                outModel.UltimateDropGame = CloneGameLevel(DefaultUltimateDropLevelModel);
             }
 
         }
@@ -1229,9 +1239,9 @@ namespace Casino.CashDrop.Domain.Services
                 if (slotAward.Type == 6)
                 {
                     // Last Chance
-                    serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
-                    serverGameState.PlayState.MegaDropGame.Balls += 1;
-                    serverGameState.PlayState.MegaDropGame.Pop = serverGameState.PlayState.Stake;
+                    serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
+                    serverGameState.PlayState.UltimateDropGame.Balls += 1;
+                    serverGameState.PlayState.UltimateDropGame.Pop = serverGameState.PlayState.Stake;
                 }
             }
 

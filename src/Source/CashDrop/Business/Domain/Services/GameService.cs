@@ -202,10 +202,7 @@ namespace Casino.CashDrop.Domain.Services
                     {
                         throw new ApplicationException(string.Format("Play {0} is already over", clientGameState.PlayState.PlayId));
                     }
-                    serverGameState.PlayState.BallDropGame.SlotAwards = clientGameState.PlayState.BallDropGame.SlotAwards;
-                    serverGameState.PlayState.PrizeDropGame.SlotAwards = clientGameState.PlayState.PrizeDropGame.SlotAwards;
-                    serverGameState.PlayState.SuperDropGame.SlotAwards = clientGameState.PlayState.SuperDropGame.SlotAwards;
-                    serverGameState.PlayState.MegaDropGame.SlotAwards = clientGameState.PlayState.MegaDropGame.SlotAwards;
+                    UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
                     serverGameState.PlayState.StartCode = clientGameState.PlayState.StartCode;
 
                     DoPlay(ref serverGameState, ref clientGameState);
@@ -218,8 +215,6 @@ namespace Casino.CashDrop.Domain.Services
                     lastPlay.WhenStartedUtc = DateTime.UtcNow;
                     lastPlay.IsComplete = false;
                     lastPlay.State = "Start";
-                    _playRepository.InsertPlay(lastPlay);
-                    _playRepository.SaveChanges();
 
                     if (clientGameState.PlayState.Action == "BallDrop")
                     {
@@ -230,7 +225,6 @@ namespace Casino.CashDrop.Domain.Services
                         }
                         serverGameState.PlayState = new PlayState();
                         serverGameState.PlayState.StartCode = clientGameState.PlayState.StartCode;
-                        serverGameState.PlayState.PlayId = lastPlay.PlayId;
                         DoPlay(ref serverGameState, ref clientGameState);
                     }
                     else
@@ -242,6 +236,13 @@ namespace Casino.CashDrop.Domain.Services
                 if (_customer.Balance < serverGameState.PlayState.Staked)
                 {
                     throw new ApplicationException("Not enough funds");
+                }
+
+                if (clientGameState.PlayState.PlayId == 0)
+                {
+                    _playRepository.InsertPlay(lastPlay);
+                    _playRepository.SaveChanges();
+                    serverGameState.PlayState.PlayId = lastPlay.PlayId;
                 }
 
                 serverGameState.PlayState.TotalStaked += serverGameState.PlayState.Staked;
@@ -302,11 +303,6 @@ namespace Casino.CashDrop.Domain.Services
         private int GetSlot2(GameState serverGameState, GameLevel gameLevel)
         {
             int slotId = -1;
-            int startCode = serverGameState.PlayState.StartCode;
-            if (startCode > 0 && startCode <= gameLevel.NumSlots)
-            {
-                return startCode - 1;
-            }
 
             if (serverGameState.PlayState.TotalWon > 0)
             {
@@ -589,6 +585,24 @@ namespace Casino.CashDrop.Domain.Services
             {
                 return false;
             }
+
+            // the default awards, each on a slot of its own: moved, but not changed
+            if (levelModel.SlotAwards.Count != defaultAwards.Count)
+            {
+                return false;
+            }
+            foreach (var slotAward in levelModel.SlotAwards)
+            {
+                if (slotAward.SlotId < 0 || slotAward.SlotId >= levelModel.NumSlots || FindSlotAward(levelModel.SlotAwards, slotAward.SlotId) != slotAward)
+                {
+                    return false;
+                }
+                if (levelModel.SlotAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count !=
+                    defaultAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count)
+                {
+                    return false;
+                }
+            }
             return true;
         }
 
@@ -613,7 +627,7 @@ namespace Casino.CashDrop.Domain.Services
 
             if (outModel.BallDropGame == null)
             {
-                outModel.BallDropGame.SlotAwards = DefaultBallDropLevelModel.SlotAwards;
+                outModel.BallDropGame = CloneGameLevel(DefaultBallDropLevelModel);
             }
 
             if (inModel.PrizeDropGame != null && ValidateLevelModel(inModel.PrizeDropGame, DefaultPrizeDropLevelModel.SlotAwards))
@@ -623,7 +637,7 @@ namespace Casino.CashDrop.Domain.Services
 
             if (outModel.PrizeDropGame == null)
             {
-                outModel.PrizeDropGame.SlotAwards = DefaultPrizeDropLevelModel.SlotAwards;
+                outModel.PrizeDropGame = CloneGameLevel(DefaultPrizeDropLevelModel);
             }
 
             if (inModel.SuperDropGame != null && ValidateLevelModel(inModel.SuperDropGame, DefaultSuperDropLevelModel.SlotAwards))
@@ -633,7 +647,7 @@ namespace Casino.CashDrop.Domain.Services
 
             if (outModel.SuperDropGame == null)
             {
-                outModel.SuperDropGame.SlotAwards = DefaultSuperDropLevelModel.SlotAwards;
+                outModel.SuperDropGame = CloneGameLevel(DefaultSuperDropLevelModel);
             }
 
             if (inModel.MegaDropGame != null && ValidateLevelModel(inModel.MegaDropGame, DefaultMegaDropLevelModel.SlotAwards))
@@ -643,7 +657,7 @@ namespace Casino.CashDrop.Domain.Services
 
             if (outModel.MegaDropGame == null)
             {
-                outModel.MegaDropGame.SlotAwards = DefaultMegaDropLevelModel.SlotAwards;
+                outModel.MegaDropGame = CloneGameLevel(DefaultMegaDropLevelModel);
             }
         }
 

@@ -276,11 +276,7 @@ namespace Casino.CashDrop.Domain.Services
 					}
 
 					// Save custom level configuration for duration of play
-					outGameState.PlayState.BallDropGame.SlotAwards = inGameState.PlayState.BallDropGame.SlotAwards;
-					outGameState.PlayState.PrizeDropGame.SlotAwards = inGameState.PlayState.PrizeDropGame.SlotAwards;
-					outGameState.PlayState.SuperDropGame.SlotAwards = inGameState.PlayState.SuperDropGame.SlotAwards;
-					outGameState.PlayState.MegaDropGame.SlotAwards = inGameState.PlayState.MegaDropGame.SlotAwards;
-					outGameState.PlayState.UltimateDropGame.SlotAwards = inGameState.PlayState.UltimateDropGame.SlotAwards;
+					UpdateLevelModels(inGameState.PlayState, outGameState.PlayState);
 
                     outGameState.PlayState.StartCode = inGameState.PlayState.StartCode;
 
@@ -296,8 +292,6 @@ namespace Casino.CashDrop.Domain.Services
 					play.IsComplete = false;
 					play.State = "Start";
 
-					_casinoGameDal.NewPlay(_customer, play);
-
 					if (inGameState.PlayState.Action == "BallDrop")
 					{
 						if (outGameState == null)
@@ -307,7 +301,6 @@ namespace Casino.CashDrop.Domain.Services
 						}
 						outGameState.PlayState = new PlayState();
 						outGameState.PlayState.StartCode = inGameState.PlayState.StartCode;
-						outGameState.PlayState.PlayId = play.PlayId;
 
 						DoPlay(ref outGameState, ref inGameState);
 					}
@@ -320,6 +313,12 @@ namespace Casino.CashDrop.Domain.Services
 				if (_customer.Balance < outGameState.PlayState.Staked)
 				{
 					throw new ApplicationException("Not enough funds");
+				}
+
+				if (inGameState.PlayState.PlayId == 0)
+				{
+					_casinoGameDal.NewPlay(_customer, play);
+					outGameState.PlayState.PlayId = play.PlayId;
 				}
 
 				outGameState.PlayState.TotalStaked += outGameState.PlayState.Staked;
@@ -379,13 +378,6 @@ namespace Casino.CashDrop.Domain.Services
 			// The paytable is done in one place, while the comp is done here.
 
 			int slotId = -1;
-
-			int startCode = serverGameState.PlayState.StartCode;
-
-			if (startCode > 0 && startCode <= gameLevel.NumSlots)
-			{
-				return startCode - 1;
-			}
 
 			if (gameLevel == serverGameState.PlayState.MegaDropGame && serverGameState.PlayState.UltimateDropGame.Balls > 0)
 			{
@@ -695,6 +687,24 @@ namespace Casino.CashDrop.Domain.Services
 				return false;
 			}
 
+			// The default awards, each on a slot of its own: moved, but not changed
+			if (levelModel.SlotAwards.Count != defaultAwards.Count)
+			{
+				return false;
+			}
+			foreach (SlotAward slotAward in levelModel.SlotAwards)
+			{
+				if (slotAward.SlotId < 0 || slotAward.SlotId >= levelModel.NumSlots || FindSlotAward(levelModel.SlotAwards, slotAward.SlotId) != slotAward)
+				{
+					return false;
+				}
+				if (levelModel.SlotAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count !=
+					defaultAwards.FindAll(a => a.Type == slotAward.Type && a.Multiplier == slotAward.Multiplier).Count)
+				{
+					return false;
+				}
+			}
+
 			// Yes
 			return true;
 		}
@@ -722,7 +732,7 @@ namespace Casino.CashDrop.Domain.Services
 			}
 			if (outModel.BallDropGame == null)
 			{
-				outModel.BallDropGame.SlotAwards = DefaultBallDropLevelModel.SlotAwards;
+				outModel.BallDropGame = CloneGameLevel(DefaultBallDropLevelModel);
 			}
 
 			if (inModel.PrizeDropGame != null)
@@ -735,7 +745,7 @@ namespace Casino.CashDrop.Domain.Services
 
 			if (outModel.PrizeDropGame == null)
 			{
-				outModel.PrizeDropGame.SlotAwards = DefaultPrizeDropLevelModel.SlotAwards;
+				outModel.PrizeDropGame = CloneGameLevel(DefaultPrizeDropLevelModel);
 			}
 
 			if (inModel.SuperDropGame != null)
@@ -748,7 +758,7 @@ namespace Casino.CashDrop.Domain.Services
 
 			if (outModel.SuperDropGame == null)
 			{
-				outModel.SuperDropGame.SlotAwards = DefaultSuperDropLevelModel.SlotAwards;
+				outModel.SuperDropGame = CloneGameLevel(DefaultSuperDropLevelModel);
 			}
 
 			if (inModel.MegaDropGame != null)
@@ -761,7 +771,7 @@ namespace Casino.CashDrop.Domain.Services
 
 			if (outModel.MegaDropGame == null)
 			{
-				outModel.MegaDropGame.SlotAwards = DefaultMegaDropLevelModel.SlotAwards;
+				outModel.MegaDropGame = CloneGameLevel(DefaultMegaDropLevelModel);
 			}
 
 			if (inModel.UltimateDropGame != null)
@@ -774,7 +784,7 @@ namespace Casino.CashDrop.Domain.Services
 
 			if (outModel.UltimateDropGame == null)
 			{
-				outModel.UltimateDropGame.SlotAwards = DefaultUltimateDropLevelModel.SlotAwards;
+				outModel.UltimateDropGame = CloneGameLevel(DefaultUltimateDropLevelModel);
 			}
 		}
 
@@ -1245,9 +1255,9 @@ namespace Casino.CashDrop.Domain.Services
 				}
 				else if (slotAward.Type == SlotAwardTypes.Pops)
 				{
-					serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
-					serverGameState.PlayState.MegaDropGame.Balls += 1;
-					serverGameState.PlayState.MegaDropGame.Pop = serverGameState.PlayState.Stake;
+					serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
+					serverGameState.PlayState.UltimateDropGame.Balls += 1;
+					serverGameState.PlayState.UltimateDropGame.Pop = serverGameState.PlayState.Stake;
 				}
 			}
 
