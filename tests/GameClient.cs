@@ -106,7 +106,7 @@ namespace Casino.CashDrop.Tests
         /// <summary>
         /// Gives the service a random source that draws the slot first, then the slots after it in turn.
         /// </summary>
-        public void Steer(int slot)
+        private void Steer(int slot)
         {
             Service.GetType().GetField("_rnd", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Service, new SteeredRandom(slot));
         }
