@@ -15,9 +15,9 @@ namespace Casino.CashDrop.Domain.Services
         ICasinoGameConfiguration _casinoGameConfiguration;
 
         string _appPid;
-        Casino.CashDrop.Domain.Objects.GameRequest _gameRequest;
+        GameRequest _gameRequest;
         Customer _customer;
-        decimal _jackpotValue = new decimal(4000) / new decimal(10);
+        decimal _jackpotValue = 400m;
         GameLevel DefaultBallDropLevelModel;
         GameLevel DefaultPrizeDropLevelModel;
         GameLevel DefaultSuperDropLevelModel;
@@ -57,12 +57,12 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward prizeDropSa = new SlotAward();
             prizeDropSa.SlotId = 1;
             prizeDropSa.Type = (int)eSlotType.Prize;
-            prizeDropSa.Multiplier = new decimal(5);
+            prizeDropSa.Multiplier = 5m;
             DefaultPrizeDropLevelModel.SlotAwards.Add(prizeDropSa);
             prizeDropSa = new SlotAward();
             prizeDropSa.SlotId = 8;
             prizeDropSa.Type = (int)eSlotType.Prize;
-            prizeDropSa.Multiplier = new decimal(15);
+            prizeDropSa.Multiplier = 15m;
             DefaultPrizeDropLevelModel.SlotAwards.Add(prizeDropSa);
 
             // Default Super Drop
@@ -72,12 +72,12 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward superDropSa = new SlotAward();
             superDropSa.SlotId = 1;
             superDropSa.Type = (int)eSlotType.Prize;
-            superDropSa.Multiplier = new decimal(10);
+            superDropSa.Multiplier = 10m;
             DefaultSuperDropLevelModel.SlotAwards.Add(superDropSa);
             superDropSa = new SlotAward();
             superDropSa.SlotId = 8;
             superDropSa.Type = (int)eSlotType.Prize;
-            superDropSa.Multiplier = new decimal(30);
+            superDropSa.Multiplier = 30m;
             DefaultSuperDropLevelModel.SlotAwards.Add(superDropSa);
 
             // Default MegaDrop Drop
@@ -87,17 +87,17 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward megaDropSa = new SlotAward();
             megaDropSa.SlotId = 1;
             megaDropSa.Type = (int)eSlotType.Prize;
-            megaDropSa.Multiplier = new decimal(20);
+            megaDropSa.Multiplier = 20m;
             DefaultMegaDropLevelModel.SlotAwards.Add(megaDropSa);
             megaDropSa = new SlotAward();
             megaDropSa.SlotId = 8;
             megaDropSa.Type = (int)eSlotType.Prize;
-            megaDropSa.Multiplier = new decimal(20);
+            megaDropSa.Multiplier = 20m;
             DefaultMegaDropLevelModel.SlotAwards.Add(megaDropSa);
             megaDropSa = new SlotAward();
             megaDropSa.SlotId = 4;
             megaDropSa.Type = (int)eSlotType.Prize;
-            megaDropSa.Multiplier = new decimal(50);
+            megaDropSa.Multiplier = 50m;
             DefaultMegaDropLevelModel.SlotAwards.Add(megaDropSa);
             megaDropSa = new SlotAward();
             megaDropSa.SlotId = 6;
@@ -111,12 +111,12 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward jackpotDropSa = new SlotAward();
             jackpotDropSa.SlotId = 1;
             jackpotDropSa.Type = (int)eSlotType.Prize;
-            jackpotDropSa.Multiplier = new decimal(20);
+            jackpotDropSa.Multiplier = 20m;
             DefaultUltimateDropLevelModel.SlotAwards.Add(jackpotDropSa);
             jackpotDropSa = new SlotAward();
             jackpotDropSa.SlotId = 8;
             jackpotDropSa.Type = (int)eSlotType.Prize;
-            jackpotDropSa.Multiplier = new decimal(20);
+            jackpotDropSa.Multiplier = 20m;
             DefaultUltimateDropLevelModel.SlotAwards.Add(jackpotDropSa);
             jackpotDropSa = new SlotAward();
             jackpotDropSa.SlotId = 4;
@@ -126,7 +126,7 @@ namespace Casino.CashDrop.Domain.Services
         }
 
         public KioskCatB4CasinoGameService(ICasinoGameDal casinoGameDal)
-            : this(casinoGameDal, new CasinoGameConfiguration() { Rtp = new decimal(800) / new decimal(10) })
+            : this(casinoGameDal, new CasinoGameConfiguration() { Rtp = 80m })
         {
         }
 
@@ -165,7 +165,7 @@ namespace Casino.CashDrop.Domain.Services
             }
 
             GameMessage responseMessage = new GameMessage();
-            responseMessage.GameConfig = new GameConfig() { StakeOptions = new decimal[] { new decimal(50) / new decimal(100), new decimal(100) / new decimal(100), new decimal(200) / new decimal(100) } };
+            responseMessage.GameConfig = new GameConfig() { StakeOptions = new decimal[] { 0.5m, 1m, 2m } };
             responseMessage.Customer = _customer;
 
             Play play = _casinoGameDal.GetLastPlay(_customer.CustNo, _appPid);
@@ -345,7 +345,7 @@ namespace Casino.CashDrop.Domain.Services
                 }
             }
 
-            if (serverGameState.PlayState.TotalWon <= new decimal(0))
+            if (serverGameState.PlayState.TotalWon <= 0m)
             {
                 if (serverGameState.CompState == null)
                 {
@@ -358,19 +358,19 @@ namespace Casino.CashDrop.Domain.Services
                 if(serverGameState.PlayState.Action == "UltimateDrop")
                 {
                     subchance = 0;
-                    if (serverGameState.CompState.JackComp <= new decimal(-14000) / new decimal(100))
+                    if (serverGameState.CompState.JackComp <= -140m)
                     {
                         subchance = 100;
                     }
-                    else if (serverGameState.CompState.JackComp <= new decimal(-11200) / new decimal(100))
+                    else if (serverGameState.CompState.JackComp <= -112m)
                     {
                         subchance = 30;
                     }
-                    else if (serverGameState.CompState.JackComp <= new decimal(-9100) / new decimal(100))
+                    else if (serverGameState.CompState.JackComp <= -91m)
                     {
                         subchance = 10;
                     }
-                    else if (serverGameState.CompState.JackComp <= new decimal(-7000) / new decimal(100))
+                    else if (serverGameState.CompState.JackComp <= -70m)
                     {
                         subchance = 5;
                     }
@@ -378,8 +378,7 @@ namespace Casino.CashDrop.Domain.Services
                     {
                         subchance = 0;
                     }
-                    int val = _rnd.Next(0, 100);
-                    if(val < subchance)
+                    if (_rnd.Next(0, 100) < subchance)
                     {
                         do
                         {
@@ -393,19 +392,19 @@ namespace Casino.CashDrop.Domain.Services
                 decimal vs = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
 
                 subchance = 0;
-                if(vs <= (new decimal(-25) / new decimal(10)))
+                if(vs <= -2.5m)
                 {
                     subchance = 20;
                 }
-                else if (vs <= (new decimal(-125) / new decimal(100)))
+                else if (vs <= -1.25m)
                 {
                     subchance = 35;
                 }
-                else if (vs <= (new decimal(125) / new decimal(100)))
+                else if (vs <= 1.25m)
                 {
                     subchance = 50;
                 }
-                else if (vs <= (new decimal(25) / new decimal(10)))
+                else if (vs <= 2.5m)
                 {
                     subchance = 65;
                 }
@@ -482,8 +481,8 @@ namespace Casino.CashDrop.Domain.Services
                 return false;
             }
 
-            decimal inPrizeSum = new decimal(0) / new decimal(10);
-            decimal outPrizeSum = new decimal(0) / new decimal(10);
+            decimal inPrizeSum = 0m;
+            decimal outPrizeSum = 0m;
             int inPrizeCount = 0;
             int outPrizeCount = 0;
             int inBallSlotCount = 0;
@@ -492,12 +491,12 @@ namespace Casino.CashDrop.Domain.Services
             int outSuperDropSlotCount = 0;
             int inMegaDropSlotCount = 0;
             int outMegaDropSlotCount = 0;
-            decimal inJacks = new decimal(0);
-            decimal outJacks = new decimal(0);
+            decimal inJacks = 0m;
+            decimal outJacks = 0m;
             int inUltimateSlotCont = 0;
             int outUltimateSlotCount = 0;
-            decimal inUltPay = new decimal(0) / new decimal(10);
-            decimal outUltPay = new decimal(0) / new decimal(10);
+            decimal inUltPay = 0m;
+            decimal outUltPay = 0m;
 
             foreach (SlotAward slotAward in levelModel.SlotAwards)
             {
@@ -683,31 +682,31 @@ namespace Casino.CashDrop.Domain.Services
 
         public void DoPlay(ref GameState serverGameState, ref GameState clientGameState)
         {
-            serverGameState.PlayState.Won = new decimal(0);
+            serverGameState.PlayState.Won = 0m;
 
             if (serverGameState.PlayState.BallDropGame != null)
             {
-                serverGameState.PlayState.BallDropGame.Win = new decimal(0);
+                serverGameState.PlayState.BallDropGame.Win = 0m;
                 serverGameState.PlayState.BallDropGame.Bonus = 0;
             }
             if (serverGameState.PlayState.PrizeDropGame != null)
             {
-                serverGameState.PlayState.PrizeDropGame.Win = new decimal(0);
+                serverGameState.PlayState.PrizeDropGame.Win = 0m;
                 serverGameState.PlayState.PrizeDropGame.Bonus = 0;
             }
             if (serverGameState.PlayState.SuperDropGame != null)
             {
-                serverGameState.PlayState.SuperDropGame.Win = new decimal(0);
+                serverGameState.PlayState.SuperDropGame.Win = 0m;
                 serverGameState.PlayState.SuperDropGame.Bonus = 0;
             }
             if (serverGameState.PlayState.MegaDropGame != null)
             {
-                serverGameState.PlayState.MegaDropGame.Win = new decimal(0);
+                serverGameState.PlayState.MegaDropGame.Win = 0m;
                 serverGameState.PlayState.MegaDropGame.Bonus = 0;
             }
             if (serverGameState.PlayState.UltimateDropGame != null)
             {
-                serverGameState.PlayState.UltimateDropGame.Win = new decimal(0);
+                serverGameState.PlayState.UltimateDropGame.Win = 0m;
                 serverGameState.PlayState.UltimateDropGame.Bonus = 0;
             }
 
@@ -742,41 +741,41 @@ namespace Casino.CashDrop.Domain.Services
                 serverGameState.CompState.Vtp += serverGameState.PlayState.Staked;
                 serverGameState.CompState.Vtw += serverGameState.PlayState.Won;
 
-                decimal jackContrib = new decimal(200) / new decimal(10);
+                decimal jackContrib = 20m;
                 decimal baseContrib = _casinoGameConfiguration.Rtp - jackContrib;
-                serverGameState.CompState.BaseComp -= (baseContrib / (new decimal(1000) / new decimal(10))) * serverGameState.PlayState.Staked;
-                serverGameState.CompState.JackComp -= (jackContrib / (new decimal(1000) / new decimal(10))) * serverGameState.PlayState.Staked;
+                serverGameState.CompState.BaseComp -= (baseContrib / 100m) * serverGameState.PlayState.Staked;
+                serverGameState.CompState.JackComp -= (jackContrib / 100m) * serverGameState.PlayState.Staked;
 
                 Console.WriteLine("Rtp: {0}", _casinoGameConfiguration.Rtp);
                 Console.WriteLine("BaseComp: {0}", serverGameState.CompState.BaseComp);
                 Console.WriteLine("JackComp: {0}", serverGameState.CompState.JackComp);
 
-                if (serverGameState.PlayState.Staked > new decimal(0))
+                if (serverGameState.PlayState.Staked > 0m)
                 {
                     serverGameState.CompState.Pslw += 1;
                 }
-                if (serverGameState.PlayState.Won > new decimal(0))
+                if (serverGameState.PlayState.Won > 0m)
                 {
                     serverGameState.CompState.Pslw = 0;
                 }
 
-                if (serverGameState.PlayState.BallDropGame.Win > new decimal(0))
+                if (serverGameState.PlayState.BallDropGame.Win > 0m)
                 {
                     serverGameState.CompState.BaseComp += serverGameState.PlayState.BallDropGame.Win;
                 }
-                if (serverGameState.PlayState.PrizeDropGame.Win > new decimal(0))
+                if (serverGameState.PlayState.PrizeDropGame.Win > 0m)
                 {
                     serverGameState.CompState.BaseComp += serverGameState.PlayState.PrizeDropGame.Win;
                 }
-                if (serverGameState.PlayState.SuperDropGame.Win > new decimal(0))
+                if (serverGameState.PlayState.SuperDropGame.Win > 0m)
                 {
                     serverGameState.CompState.BaseComp += serverGameState.PlayState.SuperDropGame.Win;
                 }
-                if (serverGameState.PlayState.MegaDropGame.Win > new decimal(0))
+                if (serverGameState.PlayState.MegaDropGame.Win > 0m)
                 {
                     serverGameState.CompState.BaseComp += serverGameState.PlayState.MegaDropGame.Win;
                 }
-                if (serverGameState.PlayState.UltimateDropGame.Win > new decimal(0))
+                if (serverGameState.PlayState.UltimateDropGame.Win > 0m)
                 {
                     if (serverGameState.PlayState.UltimateDropGame.Win < _jackpotValue)
                     {
@@ -792,7 +791,7 @@ namespace Casino.CashDrop.Domain.Services
 
         void DoBallDrop(ref GameState serverGameState, ref GameState clientGameState)
         {
-            if (clientGameState.PlayState.Stake < (new decimal(1) / new decimal(100)))
+            if (clientGameState.PlayState.Stake < 0.01m)
             {
                 throw new ApplicationException("Illegal stake value");
             }
@@ -801,7 +800,7 @@ namespace Casino.CashDrop.Domain.Services
             serverGameState.PlayState.Action = "BallDrop";
             serverGameState.PlayState.Stake = clientGameState.PlayState.Stake;
             serverGameState.PlayState.Staked = clientGameState.PlayState.Stake;
-            serverGameState.PlayState.Won = new decimal(0);
+            serverGameState.PlayState.Won = 0m;
 
             serverGameState.PlayState.BallDropGame = CloneGameLevel(DefaultBallDropLevelModel);
             serverGameState.PlayState.PrizeDropGame = CloneGameLevel(DefaultPrizeDropLevelModel);
@@ -809,10 +808,10 @@ namespace Casino.CashDrop.Domain.Services
             serverGameState.PlayState.MegaDropGame = CloneGameLevel(DefaultMegaDropLevelModel);
             serverGameState.PlayState.UltimateDropGame = CloneGameLevel(DefaultUltimateDropLevelModel);
 
-            serverGameState.PlayState.BallDropGame.Win = new decimal(0);
+            serverGameState.PlayState.BallDropGame.Win = 0m;
             serverGameState.PlayState.BallDropGame.Bonus = 0;
 
-            decimal totalAward = new decimal(0) / new decimal(10);
+            decimal totalAward = 0m;
 
             //Override Level Designs
             UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
@@ -879,12 +878,12 @@ namespace Casino.CashDrop.Domain.Services
             //Initialise
             serverGameState.PlayState.Action = "PrizeDrop";
             serverGameState.PlayState.Staked = serverGameState.PlayState.PrizeDropGame.Pop;
-            serverGameState.PlayState.Won = new decimal(0);
+            serverGameState.PlayState.Won = 0m;
 
-            serverGameState.PlayState.PrizeDropGame.Win = new decimal(0);
+            serverGameState.PlayState.PrizeDropGame.Win = 0m;
             serverGameState.PlayState.PrizeDropGame.Bonus = 0;
 
-            decimal totalAward = new decimal(0) / new decimal(10);
+            decimal totalAward = 0m;
 
             //Override Level Designs
             UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
@@ -953,12 +952,12 @@ namespace Casino.CashDrop.Domain.Services
             //Initialise
             serverGameState.PlayState.Action = "SuperDrop";
             serverGameState.PlayState.Staked = serverGameState.PlayState.SuperDropGame.Pop;
-            serverGameState.PlayState.Won = new decimal(0);
+            serverGameState.PlayState.Won = 0m;
 
-            serverGameState.PlayState.SuperDropGame.Win = new decimal(0);
+            serverGameState.PlayState.SuperDropGame.Win = 0m;
             serverGameState.PlayState.SuperDropGame.Bonus = 0;
 
-            decimal totalAward = new decimal(0) / new decimal(10);
+            decimal totalAward = 0m;
 
             //Override Level Designs
             UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
@@ -1027,12 +1026,12 @@ namespace Casino.CashDrop.Domain.Services
             //Initialise
             serverGameState.PlayState.Action = "MegaDrop";
             serverGameState.PlayState.Staked = serverGameState.PlayState.MegaDropGame.Pop;
-            serverGameState.PlayState.Won = new decimal(0);
+            serverGameState.PlayState.Won = 0m;
 
-            serverGameState.PlayState.MegaDropGame.Win = new decimal(0);
+            serverGameState.PlayState.MegaDropGame.Win = 0m;
             serverGameState.PlayState.MegaDropGame.Bonus = 0;
 
-            decimal totalAward = new decimal(0) / new decimal(10);
+            decimal totalAward = 0m;
 
             //Override Level Designs
             UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
@@ -1101,12 +1100,12 @@ namespace Casino.CashDrop.Domain.Services
             //Initialise
             serverGameState.PlayState.Action = "UltimateDrop";
             serverGameState.PlayState.Staked = serverGameState.PlayState.UltimateDropGame.Pop;
-            serverGameState.PlayState.Won = new decimal(0);
+            serverGameState.PlayState.Won = 0m;
 
-            serverGameState.PlayState.UltimateDropGame.Win = new decimal(0);
+            serverGameState.PlayState.UltimateDropGame.Win = 0m;
             serverGameState.PlayState.UltimateDropGame.Bonus = 0;
 
-            decimal totalAward = new decimal(0) / new decimal(10);
+            decimal totalAward = 0m;
 
             //Override Level Designs
             UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
