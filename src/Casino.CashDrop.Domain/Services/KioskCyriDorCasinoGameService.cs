@@ -5,7 +5,6 @@ using Casino.Domain.Entities;
 using Casino.Domain.Helpers;
 using Casino.Domain.Objects;
 using Casino.Game.Dal;
-using System.Diagnostics;
 
 namespace Casino.CashDrop.Domain.Services
 {
@@ -23,7 +22,7 @@ namespace Casino.CashDrop.Domain.Services
 		private GameLevel DefaultSuperDropLevelModel;
 		private GameLevel DefaultMegaDropLevelModel;
 		private GameLevel DefaultUltimateDropLevelModel;
-		private decimal _jackpotValue = (decimal)100.0;
+		private decimal _jackpotValue = 100m;
 		private Random _rnd = new Random();
 		#endregion
 
@@ -66,13 +65,13 @@ namespace Casino.CashDrop.Domain.Services
 			slotAward = new SlotAward();
 			slotAward.SlotId = 1;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)5;
+			slotAward.Multiplier = 5m;
 			DefaultPrizeDropLevelModel.SlotAwards.Add(slotAward);
 			// 8: 15x
 			slotAward = new SlotAward();
 			slotAward.SlotId = 8;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)15;
+			slotAward.Multiplier = 15m;
 			DefaultPrizeDropLevelModel.SlotAwards.Add(slotAward);
 
 			DefaultSuperDropLevelModel = new GameLevel();
@@ -82,13 +81,13 @@ namespace Casino.CashDrop.Domain.Services
 			slotAward = new SlotAward();
 			slotAward.SlotId = 1;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)10;
+			slotAward.Multiplier = 10m;
 			DefaultSuperDropLevelModel.SlotAwards.Add(slotAward);
 			// 8: 30x
 			slotAward = new SlotAward();
 			slotAward.SlotId = 8;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)30;
+			slotAward.Multiplier = 30m;
 			DefaultSuperDropLevelModel.SlotAwards.Add(slotAward);
 
 			DefaultMegaDropLevelModel = new GameLevel();
@@ -98,19 +97,19 @@ namespace Casino.CashDrop.Domain.Services
 			slotAward = new SlotAward();
 			slotAward.SlotId = 1;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)20;
+			slotAward.Multiplier = 20m;
 			DefaultMegaDropLevelModel.SlotAwards.Add(slotAward);
 			// 8: 20x
 			slotAward = new SlotAward();
 			slotAward.SlotId = 8;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)20;
+			slotAward.Multiplier = 20m;
 			DefaultMegaDropLevelModel.SlotAwards.Add(slotAward);
 			// 4: 50x
 			slotAward = new SlotAward();
 			slotAward.SlotId = 4;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)50;
+			slotAward.Multiplier = 50m;
 			DefaultMegaDropLevelModel.SlotAwards.Add(slotAward);
 			// 6: Ultimate
 			slotAward = new SlotAward();
@@ -125,13 +124,13 @@ namespace Casino.CashDrop.Domain.Services
 			slotAward = new SlotAward();
 			slotAward.SlotId = 1;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)20;
+			slotAward.Multiplier = 20m;
 			DefaultUltimateDropLevelModel.SlotAwards.Add(slotAward);
 			// 8: 20x
 			slotAward = new SlotAward();
 			slotAward.SlotId = 8;
 			slotAward.Type = SlotAwardTypes.Multiplier;
-			slotAward.Multiplier = (decimal)20;
+			slotAward.Multiplier = 20m;
 			DefaultUltimateDropLevelModel.SlotAwards.Add(slotAward);
 			// 4: Jackpot
 			slotAward = new SlotAward();
@@ -146,7 +145,7 @@ namespace Casino.CashDrop.Domain.Services
         public KioskCyriDorCasinoGameService(ICasinoGameDal casinoGameDal)
             : this(casinoGameDal, new CasinoGameConfiguration
             {
-                Rtp = (decimal)80.0 // 80% is the default
+                Rtp = 80m // 80% is the default
             })
         {
         }
@@ -167,9 +166,7 @@ namespace Casino.CashDrop.Domain.Services
 			_gameRequest = XmlHelper.DeserializeObject<GameRequest>(request);
 
 			GameResponse gameResponse = ProcessAction(_gameRequest.Action, _gameRequest.Payload);
-			string response = XmlHelper.SerializeObject<GameResponse>(gameResponse);
-
-			return response;
+			return XmlHelper.SerializeObject<GameResponse>(gameResponse);
 		}
 
 		#endregion
@@ -204,9 +201,9 @@ namespace Casino.CashDrop.Domain.Services
 			outGameMessage.GameConfig = new GameConfig()
 			{
 				StakeOptions = new decimal[]{
-                    (decimal) 0.25,
-                    (decimal) 0.50,
-                    (decimal) 1.00
+                    0.25m,
+                    0.5m,
+                    1m
                 }
 			};
 			outGameMessage.Customer = _customer;
@@ -384,7 +381,7 @@ namespace Casino.CashDrop.Domain.Services
 				Console.WriteLine("Hello");
 			}
 			// If no wins so far this play, use completion window
-			else if (serverGameState.PlayState.TotalWon <= (decimal)0.0)
+			else if (serverGameState.PlayState.TotalWon <= 0m)
 			{
 
 				#region Completion Window algorithm:
@@ -402,19 +399,19 @@ namespace Casino.CashDrop.Domain.Services
 					// Ult Jack prize
 					// Only consider jackpot if we're over the basecomp
 					risk = 0;
-					if (serverGameState.CompState.JackComp <= (decimal)-140.0)
+					if (serverGameState.CompState.JackComp <= -140m)
 					{
 						risk = 100;
 					}
-					else if (serverGameState.CompState.JackComp <= (decimal)-112.0)
+					else if (serverGameState.CompState.JackComp <= -112m)
 					{
 						risk = 30;
 					}
-					else if (serverGameState.CompState.JackComp <= (decimal)-91.0)
+					else if (serverGameState.CompState.JackComp <= -91m)
 					{
 						risk = 10;
 					}
-					else if (serverGameState.CompState.JackComp <= (decimal)-70)
+					else if (serverGameState.CompState.JackComp <= -70m)
 					{
 						risk = 5;
 					}
@@ -448,7 +445,7 @@ namespace Casino.CashDrop.Domain.Services
 
 				risk = 0;
 				// Extreme forces
-				if (riskNow <= (decimal)-25)
+				if (riskNow <= -25m)
 				{
 					// Force  20 %
 					risk = 20;
@@ -458,11 +455,11 @@ namespace Casino.CashDrop.Domain.Services
                     // Force 35%
                     risk = 35;
                 }
-				else if (riskNow <= (decimal)12.5)
+				else if (riskNow <= 12.5m)
 				{
 					risk = 50;
 				}
-				else if (riskNow <= (decimal)25)
+				else if (riskNow <= 25m)
 				{
 					risk = 65;
 				}
@@ -571,8 +568,8 @@ namespace Casino.CashDrop.Domain.Services
 				return false;
 			}
 
-			decimal prizeMultipliers = (decimal)0.0;
-			decimal prizeMultipliers2 = (decimal)0.0;
+			decimal prizeMultipliers = 0m;
+			decimal prizeMultipliers2 = 0m;
 			int prizes = 0;
 			int prizes2 = 0;
 			int supers = 0;
@@ -582,13 +579,11 @@ namespace Casino.CashDrop.Domain.Services
 			int pops = 0;
 			int pops2 = 0;
 
-			decimal jackpotMultipliers = (decimal)0.0;
-			decimal jackpotMultipliers2 = (decimal)0.0;
-			int jackpots = 0;
-			int jackpots2 = 0;
+			decimal jackpotMultipliers = 0m;
+			decimal jackpotMultipliers2 = 0m;
 
-			decimal multiplierSpecialHit = (decimal)0.0;
-			decimal multiplierSpecialHit2 = (decimal)0.0;
+			decimal multiplierSpecialHit = 0m;
+			decimal multiplierSpecialHit2 = 0m;
 			int numSpecialHit = 0;
 			int numSpecialHit2 = 0;
 
@@ -788,32 +783,32 @@ namespace Casino.CashDrop.Domain.Services
 			}
 		}
 
-		public void DoPlay(ref Domain.Objects.GameState serverGameState, ref Domain.Objects.GameState clientGameState)
+		public void DoPlay(ref GameState serverGameState, ref GameState clientGameState)
 		{
-			serverGameState.PlayState.Won = (decimal)0;
+			serverGameState.PlayState.Won = 0m;
 			if (serverGameState.PlayState.BallDropGame != null)
 			{
-				serverGameState.PlayState.BallDropGame.Win = (decimal)0;
+				serverGameState.PlayState.BallDropGame.Win = 0m;
 				serverGameState.PlayState.BallDropGame.Bonus = 0;
 			}
 			if (serverGameState.PlayState.PrizeDropGame != null)
 			{
-				serverGameState.PlayState.PrizeDropGame.Win = (decimal)0;
+				serverGameState.PlayState.PrizeDropGame.Win = 0m;
 				serverGameState.PlayState.PrizeDropGame.Bonus = 0;
 			}
 			if (serverGameState.PlayState.SuperDropGame != null)
 			{
-				serverGameState.PlayState.SuperDropGame.Win = (decimal)0;
+				serverGameState.PlayState.SuperDropGame.Win = 0m;
 				serverGameState.PlayState.SuperDropGame.Bonus = 0;
 			}
 			if (serverGameState.PlayState.MegaDropGame != null)
 			{
-				serverGameState.PlayState.MegaDropGame.Win = (decimal)0;
+				serverGameState.PlayState.MegaDropGame.Win = 0m;
 				serverGameState.PlayState.MegaDropGame.Bonus = 0;
 			}
 			if (serverGameState.PlayState.UltimateDropGame != null)
 			{
-				serverGameState.PlayState.UltimateDropGame.Win = (decimal)0;
+				serverGameState.PlayState.UltimateDropGame.Win = 0m;
 				serverGameState.PlayState.UltimateDropGame.Bonus = 0;
 			}
 			if (clientGameState.PlayState.Action == "BallDrop")
@@ -846,42 +841,42 @@ namespace Casino.CashDrop.Domain.Services
 				serverGameState.CompState.Vtp += serverGameState.PlayState.Staked;
 				serverGameState.CompState.Vtw += serverGameState.PlayState.Won;
 
-				decimal jpPortion = (decimal)20.0;
+				decimal jpPortion = 20m;
 				decimal adjustedRtp = _casinoGameConfiguration.Rtp - jpPortion;
 
-                serverGameState.CompState.BaseComp -= (adjustedRtp / (decimal)100.0) * serverGameState.PlayState.Staked;
-                serverGameState.CompState.JackComp -= (jpPortion / (decimal)100.0) * serverGameState.PlayState.Staked;
+                serverGameState.CompState.BaseComp -= (adjustedRtp / 100m) * serverGameState.PlayState.Staked;
+                serverGameState.CompState.JackComp -= (jpPortion / 100m) * serverGameState.PlayState.Staked;
 
 				Console.WriteLine("Rtp: {0}", _casinoGameConfiguration.Rtp);
 				Console.WriteLine("BaseComp: {0}", serverGameState.CompState.BaseComp);
 				Console.WriteLine("JackComp: {0}", serverGameState.CompState.JackComp);
 				
 
-				if (serverGameState.PlayState.Staked > (decimal)0.0)
+				if (serverGameState.PlayState.Staked > 0m)
 				{
 					serverGameState.CompState.Pslw += 1;
 				}
-				if (serverGameState.PlayState.Won > (decimal)0.0)
+				if (serverGameState.PlayState.Won > 0m)
 				{
 					serverGameState.CompState.Pslw = 0;
 				}
-				if (serverGameState.PlayState.BallDropGame.Win > (decimal)0.0)
+				if (serverGameState.PlayState.BallDropGame.Win > 0m)
 				{
 					serverGameState.CompState.BaseComp += serverGameState.PlayState.BallDropGame.Win;
 				}
-				if (serverGameState.PlayState.PrizeDropGame.Win > (decimal)0.0)
+				if (serverGameState.PlayState.PrizeDropGame.Win > 0m)
 				{
 					serverGameState.CompState.BaseComp += serverGameState.PlayState.PrizeDropGame.Win;
 				}
-				if (serverGameState.PlayState.SuperDropGame.Win > (decimal)0.0)
+				if (serverGameState.PlayState.SuperDropGame.Win > 0m)
 				{
 					serverGameState.CompState.BaseComp += serverGameState.PlayState.SuperDropGame.Win;
 				}
-				if (serverGameState.PlayState.MegaDropGame.Win > (decimal)0.0)
+				if (serverGameState.PlayState.MegaDropGame.Win > 0m)
 				{
 					serverGameState.CompState.BaseComp += serverGameState.PlayState.MegaDropGame.Win;
 				}
-				if (serverGameState.PlayState.UltimateDropGame.Win > (decimal)0.0)
+				if (serverGameState.PlayState.UltimateDropGame.Win > 0m)
 				{
 					if (serverGameState.PlayState.UltimateDropGame.Win < _jackpotValue)
 					{
@@ -895,9 +890,9 @@ namespace Casino.CashDrop.Domain.Services
 			}
 		}
 
-		private void DoBallDrop(ref Domain.Objects.GameState serverGameState, ref Domain.Objects.GameState clientGameState)
+		private void DoBallDrop(ref GameState serverGameState, ref GameState clientGameState)
 		{
-			if (clientGameState.PlayState.Stake < (decimal)0.01)
+			if (clientGameState.PlayState.Stake < 0.01m)
 			{
 				throw new ApplicationException(string.Format("Illegal stake value"));
 			}
@@ -906,17 +901,17 @@ namespace Casino.CashDrop.Domain.Services
 			serverGameState.PlayState.Action = "BallDrop";
 			serverGameState.PlayState.Stake = clientGameState.PlayState.Stake;
 			serverGameState.PlayState.Staked = clientGameState.PlayState.Stake;
-			serverGameState.PlayState.Won = (decimal)0;
+			serverGameState.PlayState.Won = 0m;
 			serverGameState.PlayState.BallDropGame = CloneGameLevel(DefaultBallDropLevelModel);
 			serverGameState.PlayState.PrizeDropGame = CloneGameLevel(DefaultPrizeDropLevelModel);
 			serverGameState.PlayState.SuperDropGame = CloneGameLevel(DefaultSuperDropLevelModel);
 			serverGameState.PlayState.MegaDropGame = CloneGameLevel(DefaultMegaDropLevelModel);
 			serverGameState.PlayState.UltimateDropGame = CloneGameLevel(DefaultUltimateDropLevelModel);
-			serverGameState.PlayState.BallDropGame.Win = (decimal)0;
+			serverGameState.PlayState.BallDropGame.Win = 0m;
 			serverGameState.PlayState.BallDropGame.Bonus = 0;
 
 			// Store win for this round
-			decimal roundWon = (decimal)0;
+			decimal roundWon = 0m;
 
 			UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
 			// Get random starting point
@@ -970,7 +965,7 @@ namespace Casino.CashDrop.Domain.Services
 			serverGameState.PlayState.Won = roundWon;
 		}
 
-		private void DoPrizeDrop(ref Domain.Objects.GameState serverGameState, ref Domain.Objects.GameState clientGameState)
+		private void DoPrizeDrop(ref GameState serverGameState, ref GameState clientGameState)
 		{
 			if (serverGameState.PlayState.PrizeDropGame == null)
 			{
@@ -984,12 +979,12 @@ namespace Casino.CashDrop.Domain.Services
 			// Reset play in case we're called multiple times
 			serverGameState.PlayState.Action = "PrizeDrop";
 			serverGameState.PlayState.Staked = serverGameState.PlayState.PrizeDropGame.Pop;
-			serverGameState.PlayState.Won = (decimal)0;
-			serverGameState.PlayState.PrizeDropGame.Win = (decimal)0;
+			serverGameState.PlayState.Won = 0m;
+			serverGameState.PlayState.PrizeDropGame.Win = 0m;
 			serverGameState.PlayState.PrizeDropGame.Bonus = 0;
 
 			// Store win for this round
-			decimal roundWon = (decimal)0;
+			decimal roundWon = 0m;
 
 			UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
 			// Update balls
@@ -1044,7 +1039,7 @@ namespace Casino.CashDrop.Domain.Services
 			serverGameState.PlayState.Won = roundWon;
 		}
 
-		private void DoSuperDrop(ref Domain.Objects.GameState serverGameState, ref Domain.Objects.GameState clientGameState)
+		private void DoSuperDrop(ref GameState serverGameState, ref GameState clientGameState)
 		{
 			if (serverGameState.PlayState.SuperDropGame == null)
 			{
@@ -1059,12 +1054,12 @@ namespace Casino.CashDrop.Domain.Services
 			// Reset play in case we're called multiple times
 			serverGameState.PlayState.Action = "SuperDrop";
 			serverGameState.PlayState.Staked = serverGameState.PlayState.SuperDropGame.Pop;
-			serverGameState.PlayState.Won = (decimal)0;
-			serverGameState.PlayState.SuperDropGame.Win = (decimal)0;
+			serverGameState.PlayState.Won = 0m;
+			serverGameState.PlayState.SuperDropGame.Win = 0m;
 			serverGameState.PlayState.SuperDropGame.Bonus = 0;
 
 			// Store win for this round
-			decimal roundWon = (decimal)0;
+			decimal roundWon = 0m;
 
 			UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
 			// Update balls
@@ -1119,7 +1114,7 @@ namespace Casino.CashDrop.Domain.Services
 			serverGameState.PlayState.Won = roundWon;
 		}
 
-		private void DoMegaDrop(ref Domain.Objects.GameState serverGameState, ref Domain.Objects.GameState clientGameState)
+		private void DoMegaDrop(ref GameState serverGameState, ref GameState clientGameState)
 		{
 			if (serverGameState.PlayState.MegaDropGame == null)
 			{
@@ -1133,12 +1128,12 @@ namespace Casino.CashDrop.Domain.Services
 			// Reset play in case we're called multiple times
 			serverGameState.PlayState.Action = "MegaDrop";
 			serverGameState.PlayState.Staked = serverGameState.PlayState.MegaDropGame.Pop;
-			serverGameState.PlayState.Won = (decimal)0;
-			serverGameState.PlayState.MegaDropGame.Win = (decimal)0;
+			serverGameState.PlayState.Won = 0m;
+			serverGameState.PlayState.MegaDropGame.Win = 0m;
 			serverGameState.PlayState.MegaDropGame.Bonus = 0;
 
 			// Store win for this round
-			decimal roundWon = (decimal)0;
+			decimal roundWon = 0m;
 
 			this.UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
 			// Update balls
@@ -1193,7 +1188,7 @@ namespace Casino.CashDrop.Domain.Services
 			serverGameState.PlayState.Won = roundWon;
 		}
 
-		private void DoUltimateDrop(ref Domain.Objects.GameState serverGameState, ref Domain.Objects.GameState clientGameState)
+		private void DoUltimateDrop(ref GameState serverGameState, ref GameState clientGameState)
 		{
 			if (serverGameState.PlayState.UltimateDropGame == null)
 			{
@@ -1208,12 +1203,12 @@ namespace Casino.CashDrop.Domain.Services
 			// Reset play in case we're called multiple times
 			serverGameState.PlayState.Action = "UltimateDrop";
 			serverGameState.PlayState.Staked = serverGameState.PlayState.UltimateDropGame.Pop;
-			serverGameState.PlayState.Won = (decimal)0;
-			serverGameState.PlayState.UltimateDropGame.Win = (decimal)0;
+			serverGameState.PlayState.Won = 0m;
+			serverGameState.PlayState.UltimateDropGame.Win = 0m;
 			serverGameState.PlayState.UltimateDropGame.Bonus = 0;
 
 			// Store win for this round
-			decimal roundWon = (decimal)0;
+			decimal roundWon = 0m;
 
 			this.UpdateLevelModels(clientGameState.PlayState, serverGameState.PlayState);
 			// Update balls
