@@ -42,17 +42,17 @@ namespace Casino.CashDrop.Domain.Services
 
             SlotAward sa = new SlotAward();
             sa.SlotId = 0;
-            sa.Type = 1;
+            sa.Type = SlotAwardTypes.Prizes;
             DefaultBallDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 4;
-            sa.Type = 3;
+            sa.Type = SlotAwardTypes.Megas;
             DefaultBallDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 9;
-            sa.Type = 2;
+            sa.Type = SlotAwardTypes.Supers;
             DefaultBallDropLevelModel.SlotAwards.Add(sa);
 
 
@@ -61,13 +61,13 @@ namespace Casino.CashDrop.Domain.Services
             DefaultPrizeDropLevelModel.SlotAwards = new List<SlotAward>();
             sa = new SlotAward();
             sa.SlotId = 1;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 5.0m;
             DefaultPrizeDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 8;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 15.0m;
             DefaultPrizeDropLevelModel.SlotAwards.Add(sa);
 
@@ -77,13 +77,13 @@ namespace Casino.CashDrop.Domain.Services
             DefaultSuperDropLevelModel.SlotAwards = new List<SlotAward>();
             sa = new SlotAward();
             sa.SlotId = 1;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 10.0m;
             DefaultSuperDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 8;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 30.0m;
             DefaultSuperDropLevelModel.SlotAwards.Add(sa);
 
@@ -93,25 +93,25 @@ namespace Casino.CashDrop.Domain.Services
             DefaultMegaDropLevelModel.SlotAwards = new List<SlotAward>();
             sa = new SlotAward();
             sa.SlotId = 1;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 20.0m;
             DefaultMegaDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 8;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 20.0m;
             DefaultMegaDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 4;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 50.0m;
             DefaultMegaDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 6;
-            sa.Type = 4;
+            sa.Type = SlotAwardTypes.Ultimate;
             DefaultMegaDropLevelModel.SlotAwards.Add(sa);
 
 
@@ -121,19 +121,19 @@ namespace Casino.CashDrop.Domain.Services
             DefaultUltimateDropLevelModel.SlotAwards = new List<SlotAward>();
             sa = new SlotAward();
             sa.SlotId = 1;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 20.0m;
             DefaultUltimateDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 8;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 20.0m;
             DefaultUltimateDropLevelModel.SlotAwards.Add(sa);
 
             sa = new SlotAward();
             sa.SlotId = 4;
-            sa.Type = 5;
+            sa.Type = SlotAwardTypes.Jackpot;
             sa.Multiplier = _jackpotValue;
             DefaultUltimateDropLevelModel.SlotAwards.Add(sa);
         }
@@ -418,7 +418,7 @@ namespace Casino.CashDrop.Domain.Services
                     {
                         slotId = _rnd.Next(0, gameLevel.NumSlots);
                         var slotAward = FindSlotAward(gameLevel.SlotAwards, slotId);
-                        if (slotAward != null && slotAward.Type == 5 && slotAward.Multiplier == _jackpotValue)
+                        if (slotAward != null && slotAward.Type == SlotAwardTypes.Jackpot && slotAward.Multiplier == _jackpotValue)
                         {
                             return slotId;
                         }
@@ -562,25 +562,25 @@ namespace Casino.CashDrop.Domain.Services
             {
                 switch (slotAward.Type)
                 {
-                    case 0: // Normal
+                    case SlotAwardTypes.Multiplier: // Normal
                         summ1_0 += slotAward.Multiplier;
                         break;
-                    case 1: // Prize
+                    case SlotAwardTypes.Prizes: // Prize
                         count1++;
                         break;
-                    case 2: // Super
+                    case SlotAwardTypes.Supers: // Super
                         count2++;
                         break;
-                    case 3: // Mega
+                    case SlotAwardTypes.Megas: // Mega
                         count3++;
                         break;
-                    case 4: // Ultimate
+                    case SlotAwardTypes.Ultimate: // Ultimate
                         count6++;
                         break;
-                    case 5: // Jackpot
+                    case SlotAwardTypes.Jackpot: // Jackpot
                         summ5 += slotAward.Multiplier;
                         break;
-                    case 6:
+                    case SlotAwardTypes.Pops:
                         count7++;
                         summm7 += slotAward.Multiplier;
                         break;
@@ -594,25 +594,25 @@ namespace Casino.CashDrop.Domain.Services
             {
                 switch (slotAward.Type)
                 {
-                    case 0: // Normal
+                    case SlotAwardTypes.Multiplier: // Normal
                         sumd1_0 += slotAward.Multiplier;
                         break;
-                    case 1: // Prize
+                    case SlotAwardTypes.Prizes: // Prize
                         countd1++;
                         break;
-                    case 2: // Super
+                    case SlotAwardTypes.Supers: // Super
                         countd2++;
                         break;
-                    case 3: // Mega
+                    case SlotAwardTypes.Megas: // Mega
                         countd3++;
                         break;
-                    case 4: // Ultimate
+                    case SlotAwardTypes.Ultimate: // Ultimate
                         countd6++;
                         break;
-                    case 5: // Jackpot
+                    case SlotAwardTypes.Jackpot: // Jackpot
                         summd5 += slotAward.Multiplier;
                         break;
-                    case 6:
+                    case SlotAwardTypes.Pops:
                         countd7++;
                         summmd7 += slotAward.Multiplier;
                         break;
@@ -856,35 +856,35 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward slotAward = FindSlotAward(serverGameState.PlayState.BallDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0) //normal pay 
+                if (slotAward.Type == SlotAwardTypes.Multiplier) //normal pay 
                 {
                     serverGameState.PlayState.BallDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1) //prize add 1-3 balls to prize drop
+                else if (slotAward.Type == SlotAwardTypes.Prizes) //prize add 1-3 balls to prize drop
                 {
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += _rnd.Next(1, 4);
                 }
-                else if (slotAward.Type == 2) //super drop 1-3 balls to super drop
+                else if (slotAward.Type == SlotAwardTypes.Supers) //super drop 1-3 balls to super drop
                 {
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += _rnd.Next(1, 4);
                 }
-                else if (slotAward.Type == 3) //mega add 1-3 balls to mega drop
+                else if (slotAward.Type == SlotAwardTypes.Megas) //mega add 1-3 balls to mega drop
                 {
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += _rnd.Next(1, 4);
                 }
-                else if (slotAward.Type == 4) //ultimate add 1-3 balls to ultimate drop
+                else if (slotAward.Type == SlotAwardTypes.Ultimate) //ultimate add 1-3 balls to ultimate drop
                 {
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += _rnd.Next(1, 4);
                 }
-                else if (slotAward.Type == 5) //jackpot fixed prize 
+                else if (slotAward.Type == SlotAwardTypes.Jackpot) //jackpot fixed prize 
                 {
                     serverGameState.PlayState.BallDropGame.Win = slotAward.Multiplier;
                 }
-                else if (slotAward.Type == 6) //normal pay  and repeat
+                else if (slotAward.Type == SlotAwardTypes.Pops) //normal pay  and repeat
                 {
                     serverGameState.PlayState.BallDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                     serverGameState.PlayState.BallDropGame.Balls += 1;
@@ -927,35 +927,35 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward slotAward = FindSlotAward(serverGameState.PlayState.PrizeDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0) //normal pay 
+                if (slotAward.Type == SlotAwardTypes.Multiplier) //normal pay 
                 {
                     serverGameState.PlayState.PrizeDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1) //game play with prize drop add a ball
+                else if (slotAward.Type == SlotAwardTypes.Prizes) //game play with prize drop add a ball
                 {
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 2) //game play transfer to super drop - adds a ball
+                else if (slotAward.Type == SlotAwardTypes.Supers) //game play transfer to super drop - adds a ball
                 {
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 3) //add 1 ball to mega drop
+                else if (slotAward.Type == SlotAwardTypes.Megas) //add 1 ball to mega drop
                 {
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 4) //add 1 ball ultimate drop
+                else if (slotAward.Type == SlotAwardTypes.Ultimate) //add 1 ball ultimate drop
                 {
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 5) //jackpot fixed prize 
+                else if (slotAward.Type == SlotAwardTypes.Jackpot) //jackpot fixed prize 
                 {
                     serverGameState.PlayState.PrizeDropGame.Win = slotAward.Multiplier;
                 }
-                else if (slotAward.Type == 6) //repeat 
+                else if (slotAward.Type == SlotAwardTypes.Pops) //repeat 
                 {
                     serverGameState.PlayState.PrizeDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
@@ -999,35 +999,35 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward slotAward = FindSlotAward(serverGameState.PlayState.SuperDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0) //normal pay 
+                if (slotAward.Type == SlotAwardTypes.Multiplier) //normal pay 
                 {
                     serverGameState.PlayState.SuperDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1) //prize - add1 balls to prize drop
+                else if (slotAward.Type == SlotAwardTypes.Prizes) //prize - add1 balls to prize drop
                 {
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 2) //super - add 1 ball to super drop
+                else if (slotAward.Type == SlotAwardTypes.Supers) //super - add 1 ball to super drop
                 {
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 3) //mega - add 1 ball to mega drop
+                else if (slotAward.Type == SlotAwardTypes.Megas) //mega - add 1 ball to mega drop
                 {
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 4) //ultimate  - add 1 ball ultimate  drop
+                else if (slotAward.Type == SlotAwardTypes.Ultimate) //ultimate  - add 1 ball ultimate  drop
                 {
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 5) //jackpot fixed prize 
+                else if (slotAward.Type == SlotAwardTypes.Jackpot) //jackpot fixed prize 
                 {
                     serverGameState.PlayState.SuperDropGame.Win = slotAward.Multiplier;
                 }
-                else if (slotAward.Type == 6) //normal pay and repeat
+                else if (slotAward.Type == SlotAwardTypes.Pops) //normal pay and repeat
                 {
                     serverGameState.PlayState.SuperDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
@@ -1071,35 +1071,35 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward slotAward = FindSlotAward(serverGameState.PlayState.MegaDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0) //normal pay 
+                if (slotAward.Type == SlotAwardTypes.Multiplier) //normal pay 
                 {
                     serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1) //prize - add one ball to prize drop
+                else if (slotAward.Type == SlotAwardTypes.Prizes) //prize - add one ball to prize drop
                 {
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 2) //super - add one ball to super drop
+                else if (slotAward.Type == SlotAwardTypes.Supers) //super - add one ball to super drop
                 {
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 3) //mega  -  add one ball to mega drop
+                else if (slotAward.Type == SlotAwardTypes.Megas) //mega  -  add one ball to mega drop
                 {
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 4) //ultimate - add one ball ultimate drop
+                else if (slotAward.Type == SlotAwardTypes.Ultimate) //ultimate - add one ball ultimate drop
                 {
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 5) //jackpot fixed prize 
+                else if (slotAward.Type == SlotAwardTypes.Jackpot) //jackpot fixed prize 
                 {
                     serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier;
                 }
-                else if (slotAward.Type == 6) //normal pay and repeat
+                else if (slotAward.Type == SlotAwardTypes.Pops) //normal pay and repeat
                 {
                     serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
@@ -1143,35 +1143,35 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward slotAward = FindSlotAward(serverGameState.PlayState.UltimateDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0) //normal pay 
+                if (slotAward.Type == SlotAwardTypes.Multiplier) //normal pay 
                 {
                     serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1) //prize - add one ball to prize drop
+                else if (slotAward.Type == SlotAwardTypes.Prizes) //prize - add one ball to prize drop
                 {
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 2) //super - add one ball to super drop
+                else if (slotAward.Type == SlotAwardTypes.Supers) //super - add one ball to super drop
                 {
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 3) //mega  -  add one ball to mega drop
+                else if (slotAward.Type == SlotAwardTypes.Megas) //mega  -  add one ball to mega drop
                 {
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 4) //ultimate - add one ball ultimate drop
+                else if (slotAward.Type == SlotAwardTypes.Ultimate) //ultimate - add one ball ultimate drop
                 {
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 5) //jackpot fixed prize 
+                else if (slotAward.Type == SlotAwardTypes.Jackpot) //jackpot fixed prize 
                 {
                     serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier;
                 }
-                else if (slotAward.Type == 6) //normal pay and repeat
+                else if (slotAward.Type == SlotAwardTypes.Pops) //normal pay and repeat
                 {
                     serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;

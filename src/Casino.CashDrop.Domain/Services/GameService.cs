@@ -35,15 +35,15 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward sa;
             sa = new SlotAward();
             sa.SlotId = 0;
-            sa.Type = 1;
+            sa.Type = SlotAwardTypes.Prizes;
             DefaultBallDropLevelModel.SlotAwards.Add(sa);
             sa = new SlotAward();
             sa.SlotId = 4;
-            sa.Type = 3;
+            sa.Type = SlotAwardTypes.Megas;
             DefaultBallDropLevelModel.SlotAwards.Add(sa);
             sa = new SlotAward();
             sa.SlotId = 9;
-            sa.Type = 2;
+            sa.Type = SlotAwardTypes.Supers;
             DefaultBallDropLevelModel.SlotAwards.Add(sa);
 
             DefaultPrizeDropLevelModel = new GameLevel();
@@ -51,12 +51,12 @@ namespace Casino.CashDrop.Domain.Services
             DefaultPrizeDropLevelModel.SlotAwards = new List<SlotAward>();
             sa = new SlotAward();
             sa.SlotId = 1;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 5;
             DefaultPrizeDropLevelModel.SlotAwards.Add(sa);
             sa = new SlotAward();
             sa.SlotId = 8;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 15;
             DefaultPrizeDropLevelModel.SlotAwards.Add(sa);
 
@@ -65,12 +65,12 @@ namespace Casino.CashDrop.Domain.Services
             DefaultSuperDropLevelModel.SlotAwards = new List<SlotAward>();
             sa = new SlotAward();
             sa.SlotId = 1;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 10;
             DefaultSuperDropLevelModel.SlotAwards.Add(sa);
             sa = new SlotAward();
             sa.SlotId = 8;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 30;
             DefaultSuperDropLevelModel.SlotAwards.Add(sa);
 
@@ -79,17 +79,17 @@ namespace Casino.CashDrop.Domain.Services
             DefaultMegaDropLevelModel.SlotAwards = new List<SlotAward>();
             sa = new SlotAward();
             sa.SlotId = 1;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 20;
             DefaultMegaDropLevelModel.SlotAwards.Add(sa);
             sa = new SlotAward();
             sa.SlotId = 8;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 20;
             DefaultMegaDropLevelModel.SlotAwards.Add(sa);
             sa = new SlotAward();
             sa.SlotId = 4;
-            sa.Type = 0;
+            sa.Type = SlotAwardTypes.Multiplier;
             sa.Multiplier = 50;
             DefaultMegaDropLevelModel.SlotAwards.Add(sa);
         }
@@ -511,16 +511,16 @@ namespace Casino.CashDrop.Domain.Services
             {
                 switch (slotAward.Type)
                 {
-                    case 0:
+                    case SlotAwardTypes.Multiplier:
                         mult += slotAward.Multiplier;
                         break;
-                    case 1:
+                    case SlotAwardTypes.Prizes:
                         numPrizeBalls++;
                         break;
-                    case 2:
+                    case SlotAwardTypes.Supers:
                         numSuperBalls++;
                         break;
-                    case 3:
+                    case SlotAwardTypes.Megas:
                         numMegaBalls++;
                         break;
                     case 4:
@@ -536,16 +536,16 @@ namespace Casino.CashDrop.Domain.Services
             {
                 switch (slotAward.Type)
                 {
-                    case 0:
+                    case SlotAwardTypes.Multiplier:
                         otherMult += slotAward.Multiplier;
                         break;
-                    case 1:
+                    case SlotAwardTypes.Prizes:
                         otherPrizeBalls++;
                         break;
-                    case 2:
+                    case SlotAwardTypes.Supers:
                         otherSuperBalls++;
                         break;
-                    case 3:
+                    case SlotAwardTypes.Megas:
                         otherMegaBalls++;
                         break;
                     case 4:
@@ -771,19 +771,19 @@ namespace Casino.CashDrop.Domain.Services
             var slotAward = FindSlotAward(serverGameState.PlayState.BallDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     serverGameState.PlayState.BallDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1)
+                else if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     serverGameState.PlayState.PrizeDropGame.Balls += _rnd.Next(1, 4); // 1-3 prize balls
                 }
-                else if (slotAward.Type == 2)
+                else if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     serverGameState.PlayState.SuperDropGame.Balls += _rnd.Next(1, 4); // 1-3 super balls
                 }
-                else if (slotAward.Type == 3)
+                else if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     serverGameState.PlayState.MegaDropGame.Balls += _rnd.Next(1, 4); // 1-3 mega balls
                 }
@@ -827,19 +827,19 @@ namespace Casino.CashDrop.Domain.Services
             var slotAward = FindSlotAward(serverGameState.PlayState.PrizeDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     serverGameState.PlayState.PrizeDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1)
+                else if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 2)
+                else if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 3)
+                else if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
@@ -880,19 +880,19 @@ namespace Casino.CashDrop.Domain.Services
             var slotAward = FindSlotAward(serverGameState.PlayState.SuperDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     serverGameState.PlayState.SuperDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1)
+                else if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 2)
+                else if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 3)
+                else if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
@@ -933,19 +933,19 @@ namespace Casino.CashDrop.Domain.Services
             var slotAward = FindSlotAward(serverGameState.PlayState.MegaDropGame.SlotAwards, slotId);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                else if (slotAward.Type == 1)
+                else if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 2)
+                else if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                else if (slotAward.Type == 3)
+                else if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }

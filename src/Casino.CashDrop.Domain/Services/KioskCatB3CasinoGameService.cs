@@ -40,15 +40,15 @@ namespace Casino.CashDrop.Domain.Services
             SlotAward slotAward;
             slotAward = new SlotAward();
             slotAward.SlotId = 0;
-            slotAward.Type = 1;
+            slotAward.Type = SlotAwardTypes.Prizes;
             DefaultBallDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 4;
-            slotAward.Type = 3;
+            slotAward.Type = SlotAwardTypes.Megas;
             DefaultBallDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 9;
-            slotAward.Type = 2;
+            slotAward.Type = SlotAwardTypes.Supers;
             DefaultBallDropLevelModel.SlotAwards.Add(slotAward);
 
             DefaultPrizeDropLevelModel = new GameLevel();
@@ -56,12 +56,12 @@ namespace Casino.CashDrop.Domain.Services
             DefaultPrizeDropLevelModel.SlotAwards = new List<SlotAward>();
             slotAward = new SlotAward();
             slotAward.SlotId = 1;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 5m;
             DefaultPrizeDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 8;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 15m;
             DefaultPrizeDropLevelModel.SlotAwards.Add(slotAward);
 
@@ -70,12 +70,12 @@ namespace Casino.CashDrop.Domain.Services
             DefaultSuperDropLevelModel.SlotAwards = new List<SlotAward>();
             slotAward = new SlotAward();
             slotAward.SlotId = 1;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 10m;
             DefaultSuperDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 8;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 30m;
             DefaultSuperDropLevelModel.SlotAwards.Add(slotAward);
 
@@ -84,22 +84,22 @@ namespace Casino.CashDrop.Domain.Services
             DefaultMegaDropLevelModel.SlotAwards = new List<SlotAward>();
             slotAward = new SlotAward();
             slotAward.SlotId = 1;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 20m;
             DefaultMegaDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 8;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 20m;
             DefaultMegaDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 4;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 50m;
             DefaultMegaDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 6;
-            slotAward.Type = 4;
+            slotAward.Type = SlotAwardTypes.Ultimate;
             DefaultMegaDropLevelModel.SlotAwards.Add(slotAward);
 
             DefaultUltimateDropLevelModel = new GameLevel();
@@ -107,17 +107,17 @@ namespace Casino.CashDrop.Domain.Services
             DefaultUltimateDropLevelModel.SlotAwards = new List<SlotAward>();
             slotAward = new SlotAward();
             slotAward.SlotId = 1;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 20m;
             DefaultUltimateDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 8;
-            slotAward.Type = 0;
+            slotAward.Type = SlotAwardTypes.Multiplier;
             slotAward.Multiplier = 20m;
             DefaultUltimateDropLevelModel.SlotAwards.Add(slotAward);
             slotAward = new SlotAward();
             slotAward.SlotId = 4;
-            slotAward.Type = 5;
+            slotAward.Type = SlotAwardTypes.Jackpot;
             slotAward.Multiplier = _jackpotValue;
             DefaultUltimateDropLevelModel.SlotAwards.Add(slotAward);
         }
@@ -378,7 +378,7 @@ namespace Casino.CashDrop.Domain.Services
                             slot = _rnd.Next(0, gameLevel.NumSlots);
                             slotAward = FindSlotAward(gameLevel.SlotAwards, slot);
                         }
-                        while (slotAward == null || (slotAward.Type != 5 || slotAward.Multiplier != _jackpotValue));
+                        while (slotAward == null || (slotAward.Type != SlotAwardTypes.Jackpot || slotAward.Multiplier != _jackpotValue));
                         return slot;
                     }
                 }
@@ -557,25 +557,25 @@ namespace Casino.CashDrop.Domain.Services
             {
                 switch (slotAward.Type)
                 {
-                    case 0:
+                    case SlotAwardTypes.Multiplier:
                         multiplierTotal += slotAward.Multiplier;
                         break;
-                    case 1:
+                    case SlotAwardTypes.Prizes:
                         ballDropCount++;
                         break;
-                    case 2:
+                    case SlotAwardTypes.Supers:
                         superBallDropCount++;
                         break;
-                    case 3:
+                    case SlotAwardTypes.Megas:
                         megaBallDropCount++;
                         break;
-                    case 4:
+                    case SlotAwardTypes.Ultimate:
                         ultimateBallDropCount++;
                         break;
-                    case 5:
+                    case SlotAwardTypes.Jackpot:
                         jackpotCount += slotAward.Multiplier;
                         break;
-                    case 6:
+                    case SlotAwardTypes.Pops:
                         lastChanceCount++;
                         lastChanceJackpotCount += slotAward.Multiplier;
                         break;
@@ -588,25 +588,25 @@ namespace Casino.CashDrop.Domain.Services
             {
                 switch (defaultSlotAward.Type)
                 {
-                    case 0:
+                    case SlotAwardTypes.Multiplier:
                         defaultMultiplierTotal += defaultSlotAward.Multiplier;
                         break;
-                    case 1:
+                    case SlotAwardTypes.Prizes:
                         defaultBallDropCount++;
                         break;
-                    case 2:
+                    case SlotAwardTypes.Supers:
                         defaultSuperBallDropCount++;
                         break;
-                    case 3:
+                    case SlotAwardTypes.Megas:
                         defaultMegaBallDropCount++;
                         break;
-                    case 4:
+                    case SlotAwardTypes.Ultimate:
                         defaultUltimateBallDropCount++;
                         break;
-                    case 5:
+                    case SlotAwardTypes.Jackpot:
                         defaultJackpotCount += defaultSlotAward.Multiplier;
                         break;
-                    case 6:
+                    case SlotAwardTypes.Pops:
                         defaultLastChanceCount++;
                         defaultLastChanceJackpotCount += defaultSlotAward.Multiplier;
                         break;
@@ -876,41 +876,41 @@ namespace Casino.CashDrop.Domain.Services
             if (slotAward != null)
             {
 
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     // Multiplier
                     serverGameState.PlayState.BallDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                if (slotAward.Type == 1)
+                if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     // Ball Drop
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += _rnd.Next(1, 4);
                 }
-                if (slotAward.Type == 2)
+                if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     // Super Ball Drop
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += _rnd.Next(1, 4);
                 }
-                if (slotAward.Type == 3)
+                if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     // Mega Ball Drop
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += _rnd.Next(1, 4);
                 }
-                if (slotAward.Type == 4)
+                if (slotAward.Type == SlotAwardTypes.Ultimate)
                 {
                     // Ultimate Ball Drop
                     serverGameState.PlayState.BallDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += _rnd.Next(1, 4);
                 }
-                if (slotAward.Type == 5)
+                if (slotAward.Type == SlotAwardTypes.Jackpot)
                 {
                     // Jackpot
                     serverGameState.PlayState.BallDropGame.Win = slotAward.Multiplier;
                 }
-                if (slotAward.Type == 6)
+                if (slotAward.Type == SlotAwardTypes.Pops)
                 {
                     // Last Chance
                     serverGameState.PlayState.BallDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
@@ -956,42 +956,42 @@ namespace Casino.CashDrop.Domain.Services
             var slotAward = FindSlotAward(serverGameState.PlayState.PrizeDropGame.SlotAwards, slot);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     // Multiplier
                     serverGameState.PlayState.PrizeDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                if (slotAward.Type == 1)
+                if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     // Ball Drop
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 2)
+                if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     // Super Ball Drop
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 3)
+                if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     // Mega Ball Drop
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 4)
+                if (slotAward.Type == SlotAwardTypes.Ultimate)
                 {
                     // Ultimate Ball Drop
                     serverGameState.PlayState.PrizeDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 5)
+                if (slotAward.Type == SlotAwardTypes.Jackpot)
                 {
                     // Jackpots
 
                     serverGameState.PlayState.PrizeDropGame.Win = slotAward.Multiplier;
                 }
-                if (slotAward.Type == 6)
+                if (slotAward.Type == SlotAwardTypes.Pops)
                 {
                     // Last Chance
                     serverGameState.PlayState.PrizeDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
@@ -1037,42 +1037,42 @@ namespace Casino.CashDrop.Domain.Services
             var slotAward = FindSlotAward(serverGameState.PlayState.SuperDropGame.SlotAwards, slot);
             if (slotAward != null)
             {
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     // Multiplier
                     serverGameState.PlayState.SuperDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                if (slotAward.Type == 1)
+                if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     // Ball Drop
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 2)
+                if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     // Super Ball Drop
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 3)
+                if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     // Mega Ball Drop
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 4)
+                if (slotAward.Type == SlotAwardTypes.Ultimate)
                 {
                     // Ultimate Ball Drop
                     serverGameState.PlayState.SuperDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 5)
+                if (slotAward.Type == SlotAwardTypes.Jackpot)
                 {
                     // Jackpots
 
                     serverGameState.PlayState.SuperDropGame.Win = slotAward.Multiplier;
                 }
-                if (slotAward.Type == 6)
+                if (slotAward.Type == SlotAwardTypes.Pops)
                 {
                     // Last Chance
                     serverGameState.PlayState.SuperDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
@@ -1119,42 +1119,42 @@ namespace Casino.CashDrop.Domain.Services
             if (slotAward != null)
             {
 
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     // Multiplier
                     serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                if (slotAward.Type == 1)
+                if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     // Ball Drop
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 2)
+                if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     // Super Ball Drop
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 3)
+                if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     // Mega Ball Drop
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 4)
+                if (slotAward.Type == SlotAwardTypes.Ultimate)
                 {
                     // Ultimate Ball Drop
                     serverGameState.PlayState.MegaDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 5)
+                if (slotAward.Type == SlotAwardTypes.Jackpot)
                 {
                     // Jackpots
 
                     serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier;
                 }
-                if (slotAward.Type == 6)
+                if (slotAward.Type == SlotAwardTypes.Pops)
                 {
                     // Last Chance
                     serverGameState.PlayState.MegaDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
@@ -1201,42 +1201,42 @@ namespace Casino.CashDrop.Domain.Services
             if (slotAward != null)
             {
 
-                if (slotAward.Type == 0)
+                if (slotAward.Type == SlotAwardTypes.Multiplier)
                 {
                     // Multiplier
                     serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
                 }
-                if (slotAward.Type == 1)
+                if (slotAward.Type == SlotAwardTypes.Prizes)
                 {
                     // Ball Drop
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.PrizeDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 2)
+                if (slotAward.Type == SlotAwardTypes.Supers)
                 {
                     // Super Ball Drop
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.SuperDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 3)
+                if (slotAward.Type == SlotAwardTypes.Megas)
                 {
                     // Mega Ball Drop
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.MegaDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 4)
+                if (slotAward.Type == SlotAwardTypes.Ultimate)
                 {
                     // Ultimate Ball Drop
                     serverGameState.PlayState.UltimateDropGame.Bonus += 1;
                     serverGameState.PlayState.UltimateDropGame.Balls += 1;
                 }
-                if (slotAward.Type == 5)
+                if (slotAward.Type == SlotAwardTypes.Jackpot)
                 {
                     // Jackpots
 
                     serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier;
                 }
-                if (slotAward.Type == 6)
+                if (slotAward.Type == SlotAwardTypes.Pops)
                 {
                     // Last Chance
                     serverGameState.PlayState.UltimateDropGame.Win = slotAward.Multiplier * serverGameState.PlayState.Stake;
