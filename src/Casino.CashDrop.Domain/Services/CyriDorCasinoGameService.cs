@@ -194,19 +194,19 @@ namespace Casino.CashDrop.Domain.Services
                 }
 
                 // clone data from database so state in database is not changed when the backend game service handles the incoming call
-                var temp1 = XmlHelper.DeserializeObject<GameState>(lastPlay.GameState);
-                var temp2 = XmlHelper.DeserializeObject<GameState>(lastPlay.GameState);
+                var serverGameState = XmlHelper.DeserializeObject<GameState>(lastPlay.GameState);
+                var clientGameState = XmlHelper.DeserializeObject<GameState>(lastPlay.GameState);
 
-                UpdateLevelModels(temp1.PlayState, temp2.PlayState);
+                UpdateLevelModels(serverGameState.PlayState, clientGameState.PlayState);
 
-                response.GameState = temp2;
+                response.GameState = clientGameState;
             }
 
-            GameResponse gameReponse = new GameResponse();
-            gameReponse.Action = "ini";
-            gameReponse.Payload = XmlHelper.SerializeObject<GameMessage>(response);
+            GameResponse gameResponse = new GameResponse();
+            gameResponse.Action = "ini";
+            gameResponse.Payload = XmlHelper.SerializeObject<GameMessage>(response);
 
-            return gameReponse;
+            return gameResponse;
         }
 
         private GameResponse ProcessPlay(string payload)
@@ -346,11 +346,11 @@ namespace Casino.CashDrop.Domain.Services
             response = new GameMessage();
             response.Customer = _customer;
             response.GameState = serverGameState;
-            GameResponse gameReponse = new GameResponse();
-            gameReponse.Action = "play";
-            gameReponse.Payload = XmlHelper.SerializeObject<GameMessage>(response);
+            GameResponse gameResponse = new GameResponse();
+            gameResponse.Action = "play";
+            gameResponse.Payload = XmlHelper.SerializeObject<GameMessage>(response);
 
-            return gameReponse;
+            return gameResponse;
         }
 
 
@@ -427,7 +427,6 @@ namespace Casino.CashDrop.Domain.Services
             }
 
             decimal baseSpeed = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
-            decimal jackSpeed = serverGameState.CompState.JackComp / serverGameState.PlayState.Stake;
 
             percent = 0;
             if (baseSpeed <= -250 / 10.0m)
@@ -538,24 +537,24 @@ namespace Casino.CashDrop.Domain.Services
             if (levelModel.SlotAwards == null || defaultAwards == null)
                 return false;
 
-            decimal summ1_0 = 0.0m;
-            decimal sumd1_0 = 0.0m;
-            int count1 = 0;
-            int countd1 = 0;
-            int count2 = 0;
-            int countd2 = 0;
-            int count3 = 0;
-            int countd3 = 0;
-            int count6 = 0;
-            int countd6 = 0;
+            decimal multiplierTotal = 0.0m;
+            decimal defaultMultiplierTotal = 0.0m;
+            int prizeCount = 0;
+            int defaultPrizeCount = 0;
+            int superCount = 0;
+            int defaultSuperCount = 0;
+            int megaCount = 0;
+            int defaultMegaCount = 0;
+            int ultimateCount = 0;
+            int defaultUltimateCount = 0;
 
-            decimal summ5 = 0.0m;
-            decimal summd5 = 0.0m;
+            decimal jackpotTotal = 0.0m;
+            decimal defaultJackpotTotal = 0.0m;
 
-            int count7 = 0;
-            int countd7 = 0;
-            decimal summm7 = 0.0m;
-            decimal summmd7 = 0.0m;
+            int popCount = 0;
+            int defaultPopCount = 0;
+            decimal popTotal = 0.0m;
+            decimal defaultPopTotal = 0.0m;
 
 
             foreach (SlotAward slotAward in levelModel.SlotAwards)
@@ -563,26 +562,26 @@ namespace Casino.CashDrop.Domain.Services
                 switch (slotAward.Type)
                 {
                     case SlotAwardTypes.Multiplier: // Normal
-                        summ1_0 += slotAward.Multiplier;
+                        multiplierTotal += slotAward.Multiplier;
                         break;
                     case SlotAwardTypes.Prizes: // Prize
-                        count1++;
+                        prizeCount++;
                         break;
                     case SlotAwardTypes.Supers: // Super
-                        count2++;
+                        superCount++;
                         break;
                     case SlotAwardTypes.Megas: // Mega
-                        count3++;
+                        megaCount++;
                         break;
                     case SlotAwardTypes.Ultimate: // Ultimate
-                        count6++;
+                        ultimateCount++;
                         break;
                     case SlotAwardTypes.Jackpot: // Jackpot
-                        summ5 += slotAward.Multiplier;
+                        jackpotTotal += slotAward.Multiplier;
                         break;
                     case SlotAwardTypes.Pops:
-                        count7++;
-                        summm7 += slotAward.Multiplier;
+                        popCount++;
+                        popTotal += slotAward.Multiplier;
                         break;
 
                     default:
@@ -595,26 +594,26 @@ namespace Casino.CashDrop.Domain.Services
                 switch (slotAward.Type)
                 {
                     case SlotAwardTypes.Multiplier: // Normal
-                        sumd1_0 += slotAward.Multiplier;
+                        defaultMultiplierTotal += slotAward.Multiplier;
                         break;
                     case SlotAwardTypes.Prizes: // Prize
-                        countd1++;
+                        defaultPrizeCount++;
                         break;
                     case SlotAwardTypes.Supers: // Super
-                        countd2++;
+                        defaultSuperCount++;
                         break;
                     case SlotAwardTypes.Megas: // Mega
-                        countd3++;
+                        defaultMegaCount++;
                         break;
                     case SlotAwardTypes.Ultimate: // Ultimate
-                        countd6++;
+                        defaultUltimateCount++;
                         break;
                     case SlotAwardTypes.Jackpot: // Jackpot
-                        summd5 += slotAward.Multiplier;
+                        defaultJackpotTotal += slotAward.Multiplier;
                         break;
                     case SlotAwardTypes.Pops:
-                        countd7++;
-                        summmd7 += slotAward.Multiplier;
+                        defaultPopCount++;
+                        defaultPopTotal += slotAward.Multiplier;
                         break;
 
                     default:
@@ -622,21 +621,21 @@ namespace Casino.CashDrop.Domain.Services
                 }
             }
 
-            if (summ1_0 != sumd1_0)
+            if (multiplierTotal != defaultMultiplierTotal)
                 return false;
-            if (count1 != countd1)
+            if (prizeCount != defaultPrizeCount)
                 return false;
-            if (count2 != countd2)
+            if (superCount != defaultSuperCount)
                 return false;
-            if (count3 != countd3)
+            if (megaCount != defaultMegaCount)
                 return false;
-            if (count6 != countd6)
+            if (ultimateCount != defaultUltimateCount)
                 return false;
-            if (summ5 != summd5)
+            if (jackpotTotal != defaultJackpotTotal)
                 return false;
-            if (count7 != countd7)
+            if (popCount != defaultPopCount)
                 return false;
-            if (summm7 != summmd7)
+            if (popTotal != defaultPopTotal)
                 return false;
 
             // the default awards, each on a slot of its own: moved, but not changed
