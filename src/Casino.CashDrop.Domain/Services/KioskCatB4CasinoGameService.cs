@@ -389,22 +389,22 @@ namespace Casino.CashDrop.Domain.Services
                     }
                 }
 
-                decimal vs = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
+                decimal baseCompStakes = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
 
                 subchance = 0;
-                if(vs <= -2.5m)
+                if(baseCompStakes <= -2.5m)
                 {
                     subchance = 20;
                 }
-                else if (vs <= -1.25m)
+                else if (baseCompStakes <= -1.25m)
                 {
                     subchance = 35;
                 }
-                else if (vs <= 1.25m)
+                else if (baseCompStakes <= 1.25m)
                 {
                     subchance = 50;
                 }
-                else if (vs <= 2.5m)
+                else if (baseCompStakes <= 2.5m)
                 {
                     subchance = 65;
                 }
@@ -483,20 +483,20 @@ namespace Casino.CashDrop.Domain.Services
 
             decimal inPrizeSum = 0m;
             decimal outPrizeSum = 0m;
-            int inPrizeCount = 0;
-            int outPrizeCount = 0;
-            int inBallSlotCount = 0;
-            int outBallSlotCount = 0;
-            int inSuperDropSlotCount = 0;
-            int outSuperDropSlotCount = 0;
-            int inMegaDropSlotCount = 0;
-            int outMegaDropSlotCount = 0;
+            int inPrizeDropCount = 0;
+            int outPrizeDropCount = 0;
+            int inSuperDropCount = 0;
+            int outSuperDropCount = 0;
+            int inMegaDropCount = 0;
+            int outMegaDropCount = 0;
+            int inUltimateDropCount = 0;
+            int outUltimateDropCount = 0;
             decimal inJacks = 0m;
             decimal outJacks = 0m;
-            int inUltimateSlotCont = 0;
-            int outUltimateSlotCount = 0;
-            decimal inUltPay = 0m;
-            decimal outUltPay = 0m;
+            int inPopDropCount = 0;
+            int outPopDropCount = 0;
+            decimal inPopDropSum = 0m;
+            decimal outPopDropSum = 0m;
 
             foreach (SlotAward slotAward in levelModel.SlotAwards)
             {
@@ -506,23 +506,23 @@ namespace Casino.CashDrop.Domain.Services
                         inPrizeSum += slotAward.Multiplier;
                         break;
                     case eSlotType.PrizeDrop:
-                        inPrizeCount++;
+                        inPrizeDropCount++;
                         break;
                     case eSlotType.SuperDrop:
-                        inBallSlotCount++;
+                        inSuperDropCount++;
                         break;
                     case eSlotType.MegaDrop:
-                        inSuperDropSlotCount++;
+                        inMegaDropCount++;
                         break;
                     case eSlotType.UltimateDrop:
-                        inMegaDropSlotCount++;
+                        inUltimateDropCount++;
                         break;
                     case eSlotType.Jackpot:
                         inJacks += slotAward.Multiplier;
                         break;
                     case eSlotType.PopDrop:
-                        inUltimateSlotCont++;
-                        inUltPay += slotAward.Multiplier;
+                        inPopDropCount++;
+                        inPopDropSum += slotAward.Multiplier;
                         break;
                     default:
                         return false;
@@ -537,23 +537,23 @@ namespace Casino.CashDrop.Domain.Services
                         outPrizeSum += slotAward.Multiplier;
                         break;
                     case eSlotType.PrizeDrop:
-                        outPrizeCount++;
+                        outPrizeDropCount++;
                         break;
                     case eSlotType.SuperDrop:
-                        outBallSlotCount++;
+                        outSuperDropCount++;
                         break;
                     case eSlotType.MegaDrop:
-                        outSuperDropSlotCount++;
+                        outMegaDropCount++;
                         break;
                     case eSlotType.UltimateDrop:
-                        outMegaDropSlotCount++;
+                        outUltimateDropCount++;
                         break;
                     case eSlotType.Jackpot:
                         outJacks += slotAward.Multiplier;
                         break;
                     case eSlotType.PopDrop:
-                        outUltimateSlotCount++;
-                        outUltPay += slotAward.Multiplier;
+                        outPopDropCount++;
+                        outPopDropSum += slotAward.Multiplier;
                         break;
                     default:
                         return false;
@@ -565,22 +565,22 @@ namespace Casino.CashDrop.Domain.Services
                 return false;
             }
 
-            if (inPrizeCount != outPrizeCount)
+            if (inPrizeDropCount != outPrizeDropCount)
             {
                 return false;
             }
 
-            if (inBallSlotCount != outBallSlotCount)
+            if (inSuperDropCount != outSuperDropCount)
             {
                 return false;
             }
 
-            if (inSuperDropSlotCount != outSuperDropSlotCount)
+            if (inMegaDropCount != outMegaDropCount)
             {
                 return false;
             }
 
-            if (inMegaDropSlotCount != outMegaDropSlotCount)
+            if (inUltimateDropCount != outUltimateDropCount)
             {
                 return false;
             }
@@ -590,12 +590,12 @@ namespace Casino.CashDrop.Domain.Services
                 return false;
             }
 
-            if (inUltimateSlotCont != outUltimateSlotCount)
+            if (inPopDropCount != outPopDropCount)
             {
                 return false;
             }
 
-            if (inUltPay != outUltPay)
+            if (inPopDropSum != outPopDropSum)
             {
                 return false;
             }
