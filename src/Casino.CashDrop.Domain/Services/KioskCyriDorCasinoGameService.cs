@@ -435,10 +435,8 @@ namespace Casino.CashDrop.Domain.Services
 				}
 
 				decimal riskNow = 0;
-				decimal riskJack = 0;
 
 				riskNow = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
-				riskJack = serverGameState.CompState.JackComp / serverGameState.PlayState.Stake;
 
 				// Currently, banker comp window is completion value. We allow for
 				// some risk by providing a little heads room.
@@ -576,8 +574,8 @@ namespace Casino.CashDrop.Domain.Services
 			int supers2 = 0;
 			int megas = 0;
 			int megas2 = 0;
-			int pops = 0;
-			int pops2 = 0;
+			int ultimates = 0;
+			int ultimates2 = 0;
 
 			decimal jackpotMultipliers = 0m;
 			decimal jackpotMultipliers2 = 0m;
@@ -604,7 +602,7 @@ namespace Casino.CashDrop.Domain.Services
 						megas++;
 						break;
 					case SlotAwardTypes.Ultimate:
-						pops++;
+						ultimates++;
 						break;
 					case SlotAwardTypes.Jackpot:
 						jackpotMultipliers += slotAward.Multiplier;
@@ -635,7 +633,7 @@ namespace Casino.CashDrop.Domain.Services
 						megas2++;
 						break;
 					case SlotAwardTypes.Ultimate:
-						pops2++;
+						ultimates2++;
 						break;
 					case SlotAwardTypes.Jackpot:
 						jackpotMultipliers2 += slotAward.Multiplier;
@@ -665,7 +663,7 @@ namespace Casino.CashDrop.Domain.Services
 			{
 				return false;
 			}
-			if (pops != pops2)
+			if (ultimates != ultimates2)
 			{
 				return false;
 			}
