@@ -341,35 +341,35 @@ namespace Casino.CashDrop.Domain.Services
                     return _rnd.Next(0, gameLevel.NumSlots);
                 }
 
-                int r = 0;
+                int percent = 0;
 
                 if (serverGameState.PlayState.Action == "UltimateDrop")
                 {
                     // Jackpots
 
-                    r = 0;
+                    percent = 0;
                     if (serverGameState.CompState.JackComp <= -140.00m)
                     {
-                        r = 100;
+                        percent = 100;
                     }
                     else if (serverGameState.CompState.JackComp <= -112.00m)
                     {
-                        r = 30;
+                        percent = 30;
                     }
                     else if (serverGameState.CompState.JackComp <= -91.00m)
                     {
-                        r = 10;
+                        percent = 10;
                     }
                     else if (serverGameState.CompState.JackComp <= -70.00m)
                     {
-                        r = 5;
+                        percent = 5;
                     }
                     else
                     {
-                        r = 0;
+                        percent = 0;
                     }
 
-                    if (_rnd.Next(0, 100) < r)
+                    if (_rnd.Next(0, 100) < percent)
                     {
                         // Jackpot
                         SlotAward slotAward;
@@ -383,33 +383,32 @@ namespace Casino.CashDrop.Domain.Services
                     }
                 }
 
-                decimal vtp = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
-                decimal c = serverGameState.CompState.JackComp / serverGameState.PlayState.Stake;
+                decimal baseCompStakes = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
 
-                r = 0;
+                percent = 0;
 
-                if (vtp <= -25.0m)
+                if (baseCompStakes <= -25.0m)
                 {
-                    r = 20;
+                    percent = 20;
                 }
-                else if (vtp <= -12.5m)
+                else if (baseCompStakes <= -12.5m)
                 {
-                    r = 35;
+                    percent = 35;
                 }
-                else if (vtp <= 12.5m)
+                else if (baseCompStakes <= 12.5m)
                 {
-                    r = 50;
+                    percent = 50;
                 }
-                else if (vtp <= 25.0m)
+                else if (baseCompStakes <= 25.0m)
                 {
-                    r = 65;
+                    percent = 65;
                 }
                 else
                 {
-                    r = 80;
+                    percent = 80;
                 }
 
-                if (_rnd.Next(0, 100) < r)
+                if (_rnd.Next(0, 100) < percent)
                 {
                     // Loss
                     SlotAward slotAward;
@@ -424,32 +423,32 @@ namespace Casino.CashDrop.Domain.Services
 
                 
 
-                r = 0;
+                percent = 0;
 
-                if (vtp <= -25.0m)
+                if (baseCompStakes <= -25.0m)
                 {
-                    r = 25;
+                    percent = 25;
                 }
-                else if (vtp <= -12.5m)
+                else if (baseCompStakes <= -12.5m)
                 {
-                    r = 10;
+                    percent = 10;
                 }
-                else if (vtp <= 12.5m)
+                else if (baseCompStakes <= 12.5m)
                 {
-                    r = 0;
+                    percent = 0;
                 }
-                else if (vtp <= 12.5m)
+                else if (baseCompStakes <= 12.5m)
                 {
-                    r = 0;
+                    percent = 0;
                 }
                 else
                 {
-                    r = 0;
+                    percent = 0;
                 }
 
-                r = 0; // hack
+                percent = 0; // hack
 
-                if (_rnd.Next(0, 100) < r)
+                if (_rnd.Next(0, 100) < percent)
                 {
                     // Small Prize
                     SlotAward slotAward;
@@ -543,14 +542,14 @@ namespace Casino.CashDrop.Domain.Services
             int ultimateBallDropCount = 0;
             int defaultUltimateBallDropCount = 0;
 
-            decimal jackpotCount = 0;
-            decimal defaultJackpotCount = 0;
+            decimal jackpotTotal = 0;
+            decimal defaultJackpotTotal = 0;
 
             int lastChanceCount = 0;
             int defaultLastChanceCount = 0;
 
-            decimal lastChanceJackpotCount = 0.0m;
-            decimal defaultLastChanceJackpotCount = 0.0m;
+            decimal lastChanceTotal = 0.0m;
+            decimal defaultLastChanceTotal = 0.0m;
 
 
             foreach (SlotAward slotAward in levelModel.SlotAwards)
@@ -573,11 +572,11 @@ namespace Casino.CashDrop.Domain.Services
                         ultimateBallDropCount++;
                         break;
                     case SlotAwardTypes.Jackpot:
-                        jackpotCount += slotAward.Multiplier;
+                        jackpotTotal += slotAward.Multiplier;
                         break;
                     case SlotAwardTypes.Pops:
                         lastChanceCount++;
-                        lastChanceJackpotCount += slotAward.Multiplier;
+                        lastChanceTotal += slotAward.Multiplier;
                         break;
                     default:
                         return false;
@@ -604,11 +603,11 @@ namespace Casino.CashDrop.Domain.Services
                         defaultUltimateBallDropCount++;
                         break;
                     case SlotAwardTypes.Jackpot:
-                        defaultJackpotCount += defaultSlotAward.Multiplier;
+                        defaultJackpotTotal += defaultSlotAward.Multiplier;
                         break;
                     case SlotAwardTypes.Pops:
                         defaultLastChanceCount++;
-                        defaultLastChanceJackpotCount += defaultSlotAward.Multiplier;
+                        defaultLastChanceTotal += defaultSlotAward.Multiplier;
                         break;
                     default:
                         return false;
@@ -636,7 +635,7 @@ namespace Casino.CashDrop.Domain.Services
             {
                 return false;
             }
-            if (jackpotCount != defaultJackpotCount)
+            if (jackpotTotal != defaultJackpotTotal)
             {
                 return false;
             }
@@ -644,7 +643,7 @@ namespace Casino.CashDrop.Domain.Services
             {
                 return false;
             }
-            if (lastChanceJackpotCount != defaultLastChanceJackpotCount)
+            if (lastChanceTotal != defaultLastChanceTotal)
             {
                 return false;
             }
