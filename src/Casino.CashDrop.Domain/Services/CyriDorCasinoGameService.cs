@@ -391,19 +391,19 @@ namespace Casino.CashDrop.Domain.Services
             if(serverGameState.PlayState.Action=="UltimateDrop")
             {
                 percent = 0;
-                if (serverGameState.CompState.JackComp <= -18000 / 100.0m)
+                if (serverGameState.CompState.JackComp <= -180.00m)
                 {
                     percent = 100;
                 }
-                else if (serverGameState.CompState.JackComp <= -16000 / 100.0m)
+                else if (serverGameState.CompState.JackComp <= -160.00m)
                 {
                     percent = 30;
                 }
-                else if (serverGameState.CompState.JackComp <= -14000 / 100.0m)
+                else if (serverGameState.CompState.JackComp <= -140.00m)
                 {
                     percent = 10;
                 }
-                else if (serverGameState.CompState.JackComp <= -12000 / 100.0m)
+                else if (serverGameState.CompState.JackComp <= -120.00m)
                 {
                     percent = 5;
                 }
@@ -429,19 +429,19 @@ namespace Casino.CashDrop.Domain.Services
             decimal baseSpeed = serverGameState.CompState.BaseComp / serverGameState.PlayState.Stake;
 
             percent = 0;
-            if (baseSpeed <= -250 / 10.0m)
+            if (baseSpeed <= -25.0m)
             {
                 percent = 20;
             }
-            else if (baseSpeed <= -125 / 10.0m)
+            else if (baseSpeed <= -12.5m)
             {
                 percent = 35;
             }
-            else if (baseSpeed <= 125 / 10.0m)
+            else if (baseSpeed <= 12.5m)
             {
                 percent = 50;
             }
-            else if (baseSpeed <= 250 / 10.0m)
+            else if (baseSpeed <= 25.0m)
             {
                 percent = 65;
             }
@@ -465,11 +465,11 @@ namespace Casino.CashDrop.Domain.Services
 
 
             percent = 0;
-            if (baseSpeed <= -250 / 10.0m)
+            if (baseSpeed <= -25.0m)
             {
                 percent = 25;
             }
-            else if (baseSpeed <= -125 / 10.0m)
+            else if (baseSpeed <= -12.5m)
             {
                 percent = 10;
             }
@@ -477,7 +477,7 @@ namespace Casino.CashDrop.Domain.Services
             {
                 percent = 0;
             }
-            else if (baseSpeed <= 125 / 10.0m)
+            else if (baseSpeed <= 12.5m)
             {
                 percent = 0;
             }
